@@ -110,7 +110,7 @@ namespace DuelDesChateaux
         UnityEngine.Sprite Avatar(DuelSocialPlayer player)
         {
             return game.mobileUI.castleCustomization.skins.Castle(
-                UnityEngine.Mathf.Clamp(player?.castleColour??game.Profile.castleColour,0,3));
+                UnityEngine.Mathf.Clamp(player?.castleColour??game.Profile.castleColour,0,3),0);
         }
         static string Presence(string value)=>value=="match"?"En combat":value=="room"?"Au salon":value=="online"?"En ligne":"Hors ligne";
         static bool Has(DuelSocialPlayer[] list,string id)=>list!=null&&System.Linq.Enumerable.Any(list,p=>p.publicId==id);

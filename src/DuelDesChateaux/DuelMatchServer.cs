@@ -361,7 +361,7 @@ namespace DuelDesChateaux
             foreach(var i in expired)
             {
                 invitations.Remove(i);
-                var from=Online(i.from),to=Online(i.to);
+                var from=Online(i.from);var to=Online(i.to);
                 if(from!=null) Notice(from,"L’invitation a expiré.");
                 if(to!=null) Notice(to,"L’invitation a expiré.");
             }
