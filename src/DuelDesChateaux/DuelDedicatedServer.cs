@@ -58,7 +58,8 @@ namespace DuelDesChateaux
 
         void Start()
         {
-            Debug.Log("Scène serveur préparée. Exporter le build Dedicated Server pour la lancer.");
+            if (Application.isBatchMode) StartDedicated();
+            else Debug.Log("Scène serveur préparée. Exporter le build Dedicated Server pour la lancer.");
         }
 
         void StartDedicated()

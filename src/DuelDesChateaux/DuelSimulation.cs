@@ -108,7 +108,7 @@ namespace DuelDesChateaux
         public int MapIndex { get; private set; }
         public bool Active { get { return phase != DuelPhase.Menu && phase != DuelPhase.Won; } }
         /// <summary>Half the constant acceleration: the t² term of the flight.</summary>
-        Vector2 Drift { get { return new Vector2(wind * 2f, 131f); } }
+        Vector2 Drift { get { return new Vector2(wind * 2f, 130f); } }
 
         public DuelSimulation(MissileDefinition[] missiles, int seed)
         {
@@ -228,7 +228,7 @@ namespace DuelDesChateaux
             else if (offer.kind == DuelBonusKind.Heal) hp[seat] = Mathf.Min(maxHp[seat], hp[seat] + 40);
             else charges[seat, offer.missile] += 3;
             bonusSelections[seat] = slot;
-            if (bonusSelections[1 - seat] < 0) { return true; }
+            if (bonusSelections[1 - seat] < 0) { player = 1 - seat; return true; }
             phase = DuelPhase.Aim;
             player = current;
             message = "Tour " + turn + " : à " + Name(player) + " de tirer.";
@@ -257,7 +257,7 @@ namespace DuelDesChateaux
             if (++shots[player] % 3 == 0)
             {
                 for (int slot = 0; slot < 5; slot++) charges[player, decks[player, slot]] = Mathf.Max(1, charges[player, decks[player, slot]]);
-                repairs[player]+=0;
+                repairs[player]++;
                 message += " Ravitaillement : munitions de base rechargées, +1 réparation.";
             }
             ClearShots();

@@ -27,11 +27,10 @@ public class DuelSimulationTests
         return sim;
     }
 
-    static void SkipBonus(DuelSimulation s) { while (s.phase == DuelPhase.Bonus) s.TryChooseBonus(s.player, s.RandomBonusSlot()); }
-    static void Run(DuelSimulation s) { while (s.phase == DuelPhase.Flight || s.phase == DuelPhase.Impact) s.Step(Dt); }
+    static void SkipBonus(DuelSimulation s) { for (int i = 0; i < 4 && s.phase == DuelPhase.Bonus; i++) s.TryChooseBonus(s.player, s.RandomBonusSlot()); }
+    static void Run(DuelSimulation s) { for (int i = 0; i < 240 * 60 && (s.phase == DuelPhase.Flight || s.phase == DuelPhase.Impact); i++) s.Step(Dt); }
     static void NoGate(DuelSimulation s) { s.gate.active = false; }
 
-    // The AI's search of DuelGameController.AITurn, for whichever seat aims.
     static DuelAim Best(DuelSimulation s, int step = 4)
     {
         float best = float.NegativeInfinity; var aim = new DuelAim { angle = 45, power = 65 };
@@ -174,8 +173,7 @@ public class DuelSimulationTests
         {
             Assert.Equal(0, s.repairs[0]);
             s.aim[0] = new DuelAim { angle = 45, power = 60, missile = deck[0] };
-            // One charge per deck missile: the first missile is spent after its shot.
-            Assert.Equal(shot == 0, s.Fire());
+                Assert.Equal(shot == 0, s.Fire());
             if (shot > 0) { s.aim[0] = new DuelAim { angle = 45, power = 60, missile = deck[shot] }; Assert.True(s.Fire()); }
             Assert.Equal(shot < 2 ? 0 : 1, s.charges[0, deck[shot]]);
             Run(s); Assert.True(s.SkipTurn());

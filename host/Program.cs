@@ -1,0 +1,34 @@
+using System;
+using System.Linq;
+using UnityEngine;
+
+namespace DuelDesChateaux.Host
+{
+    /// <summary>
+    /// Plays the Unity player's part: builds the scene that -scene names (game, server or
+    /// updater) in code, then runs the player loop in real time until Application.Quit or Ctrl+C.
+    /// The game scenes read typed commands on standard input.
+    /// </summary>
+    public static class Program
+    {
+        static int Main(string[] args)
+        {
+            string scene = Option(args, "-scene") ?? "game";
+            // As a Unity player started headless, with -batchmode.
+            Application.isBatchMode = args.Contains("-batchmode");
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; Application.Quit(); };
+            if (scene == "game") GameScene.Build(Option(args, "-layout") == "desktop");
+            else if (scene == "server") ServerScene.Build(args);
+            else if (scene == "updater") UpdaterScene.Build(args);
+            else { Console.Error.WriteLine("Scène inconnue : " + scene + " (game, server ou updater)."); return 2; }
+            return StandInPlayer.Run(scene == "server" ? null : new Commands(Console.In).Next);
+        }
+
+        /// <summary>The value after the option name, or null.</summary>
+        public static string Option(string[] args, string name)
+        {
+            int index = Array.IndexOf(args, name);
+            return index >= 0 && index + 1 < args.Length ? args[index + 1] : null;
+        }
+    }
+}
