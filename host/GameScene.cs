@@ -20,7 +20,7 @@ namespace DuelDesChateaux.Host
     public static class GameScene
     {
         const string Portrait = @"
-Canvas: menuPanel=menuInput battlePanel=battleInput bonusPanel infoPanel profilePanel difficultyPanel detailPanel chestDialog rewardPanel castlePanel=DuelCastleCustomization.panel roadPanel friendsPanel=DuelFriendsUI.panel onlinePanel=DuelMultiplayer.panel shopPanel pausePanel quitPanel resultPanel toastPanel
+Canvas: menuPanel=menuInput battlePanel=battleInput bonusPanel infoPanel profilePanel difficultyPanel detailPanel chestDialog rewardPanel castlePanel=DuelCastleCustomization.panel roadPanel friendsPanel=DuelFriendsUI.panel,DuelFriendsUI onlinePanel=DuelMultiplayer.panel,DuelMultiplayer shopPanel pausePanel quitPanel resultPanel toastPanel
 menuPanel: homePanel deckPanel chestPanel wallets menuBar
 menuBar: homeButton deckButton chestButton
 deckButton: navigation
@@ -145,7 +145,7 @@ bonusPanel: heading timer timerFill reels bonusMessage bonusChoices spinButton";
             foreach (RawImage layer in arena.terrain) DuelResponsiveRect.Fill(layer.rectTransform);
             foreach (RectTransform view in Descendants(arena.world))
                 if (view.anchorMin == view.anchorMax) view.anchorMin = view.anchorMax = new Vector2(0, 1);
-            for (int side = 0; side < 2; side++) Move(arena.cannonMuzzles[side], arena.cannons[side], "bouche");
+            for (int side = 0; side < 2; side++) Move(arena.cannonMuzzles[side], arena.cannons[side], "cannonMuzzle");
             if (desktop) return;
             DuelMobileUI mobile = game.mobileUI;
             var arsenal = game.GetComponent<DuelArsenalUI>();
@@ -156,8 +156,8 @@ bonusPanel: heading timer timerFill reels bonusMessage bonusChoices spinButton";
             {
                 bool deck = i < game.deckSlots.Length;
                 DuelUIItem card = deck ? game.deckSlots[i] : game.collectionCards[i - game.deckSlots.Length];
-                Move(deck ? notices.deck[i] : notices.collection[i - game.deckSlots.Length], card.transform, "amélioration");
-                if (!deck) Move(arsenal.collectionLevels[i - game.deckSlots.Length], SceneBuilder.Child("niveau", card.transform).transform, "texte");
+                Move(deck ? notices.deck[i] : notices.collection[i - game.deckSlots.Length], card.transform, "upgradeNotice");
+                if (!deck) Move(arsenal.collectionLevels[i - game.deckSlots.Length], SceneBuilder.Child("levelBadge", card.transform).transform, "collectionLevel");
                 var drag = card.gameObject.AddComponent<DuelArsenalCardDrag>();
                 drag.card = card;
                 drag.opacity = card.gameObject.AddComponent<CanvasGroup>();
@@ -172,7 +172,7 @@ bonusPanel: heading timer timerFill reels bonusMessage bonusChoices spinButton";
             {
                 GameObject row = SceneBuilder.Child("stat" + j, mobile.detailPanel.transform);
                 SceneBuilder.Child("Statistique", row.transform).AddComponent<Text>().raycastTarget = false;
-                Move(mobile.detailStats[j], row.transform, "valeur");
+                Move(mobile.detailStats[j], row.transform, "detailStat");
             }
             GameObject[] closable = { mobile.profilePanel, mobile.difficultyPanel, mobile.detailPanel, mobile.chestDialog, mobile.rewardPanel, game.infoPanel };
             for (int i = 0; i < closable.Length; i++) Move(mobile.closeButtons[i], closable[i].transform, "close");

@@ -49,7 +49,7 @@ namespace DuelDesChateaux.Host
         /// <summary>
         /// Lines "parent: child child…", each child "name[@x,y,w,h][=key,key]": a rect placed from
         /// the top-left in the root's layout size (else it fills its parent), and the other field
-        /// names (or Type.field) the node serves.
+        /// names (or Type.field, or Type for all its new children) the node serves.
         /// </summary>
         public void Nodes(string tree)
         {
@@ -82,8 +82,14 @@ namespace DuelDesChateaux.Host
             return component;
         }
 
-        /// <summary>Fills the scene's components, in the order they were added.</summary>
-        public void FillAll() { foreach (MonoBehaviour b in behaviours.ToArray()) Fill(b, b.transform, true); }
+        /// <summary>
+        /// Fills the scene's components, in the order they were added; a node keyed by a
+        /// component's type name holds the new children of that component.
+        /// </summary>
+        public void FillAll()
+        {
+            foreach (MonoBehaviour b in behaviours.ToArray()) Fill(b, (Find(nodes, b.GetType().Name, "") ?? b.gameObject).transform, true);
+        }
 
         public void Fill(object target, Transform owner, bool top = false)
         {
@@ -125,7 +131,7 @@ namespace DuelDesChateaux.Host
             if (type == typeof(GameObject))
             {
                 // Panels are drawn as the game's framed surfaces.
-                if ((name.EndsWith("anel") || name.EndsWith("Dialog")) && !go.GetComponent<Graphic>()) go.AddComponent<DuelCastleSurface>().raycastTarget = false;
+                if ((name.EndsWith("panel", StringComparison.OrdinalIgnoreCase) || name.EndsWith("Dialog")) && !go.GetComponent<Graphic>()) go.AddComponent<DuelCastleSurface>().raycastTarget = false;
                 return go;
             }
             if (!typeof(Component).IsAssignableFrom(type))
@@ -156,9 +162,7 @@ namespace DuelDesChateaux.Host
             if (typeof(Graphic).IsAssignableFrom(type)) return Graphic(go, type, false);
             Component added = go.AddComponent(type);
             if (added is InputField field) field.placeholder = Graphic(Child("placeholder", go.transform), typeof(Text), false);
-            if (!(added is MonoBehaviour b) || b.GetType().Namespace != typeof(DuelGameController).Namespace) return added;
-            behaviours.Add(b);
-            Fill(b, go.transform);
+            if (added.GetType().Namespace == typeof(DuelGameController).Namespace) Fill(added, go.transform);
             return added;
         }
 

@@ -59,13 +59,13 @@ namespace DuelDesChateaux
 
     /// <summary>
     /// A missile in flight. Its path is origin + launch × age + (2 × wind, 130) × age², the
-    /// formula of the arena's aim dots.
+    /// formula of the arena's aim dots. bounces counts a ricochet's rebounds.
     /// </summary>
     [Serializable]
     public sealed class DuelProjectile
     {
         public bool active, fragment, ghostUsed, gated;
-        public int missile, owner;
+        public int missile, owner, bounces;
         public Vector2 position, velocity, origin, launch;
         public float age, ghostUntil, visualScale = 1f;
     }
@@ -105,6 +105,17 @@ namespace DuelDesChateaux
         public DuelGate gate;
         public DuelProjectile[] projectiles = new DuelProjectile[16];
         public DuelExplosion[] explosions = new DuelExplosion[16];
+        /// <summary>
+        /// Lasting effects of the special missiles: clouds (radius 35, up to expiresTurn), eggs
+        /// waiting for a blast, each seat's quake zone (destroyed at that seat's next shot) and,
+        /// per castle, the seat whose paint marks it (−1 for none).
+        /// </summary>
+        public DuelCloud[] clouds = new DuelCloud[4];
+        public DuelEgg[] eggs = new DuelEgg[8];
+        public DuelQuake[] quakes = new DuelQuake[2];
+        public int[] paint = { -1, -1 };
+        /// <summary>Hp each castle lost to the current shot, −1 while untouched.</summary>
+        readonly int[] dealt = { -1, -1 };
         public int MapIndex { get; private set; }
         public bool Active { get { return phase != DuelPhase.Menu && phase != DuelPhase.Won; } }
         /// <summary>Half the constant acceleration: the t² term of the flight.</summary>
@@ -152,6 +163,10 @@ namespace DuelDesChateaux
             foreach (List<DuelHole> list in holes) list.Clear();
             terrainRevision++;
             Array.Clear(charges, 0, charges.Length);
+            Array.Clear(clouds, 0, clouds.Length);
+            Array.Clear(eggs, 0, eggs.Length);
+            Array.Clear(quakes, 0, quakes.Length);
+            paint[0] = paint[1] = -1;
             for (int seat = 0; seat < 2; seat++)
             {
                 levels[seat] = (int[])players[seat].levels.Clone();
@@ -178,6 +193,7 @@ namespace DuelDesChateaux
             foreach (DuelProjectile shot in projectiles) shot.active = false;
             for (int i = 0; i < explosions.Length; i++) explosions[i].active = false;
             trail.Clear();
+            dealt[0] = dealt[1] = -1;
         }
 
         string Name(int seat) { return ai ? Offline[seat] : players[seat].playerName; }
@@ -192,6 +208,7 @@ namespace DuelDesChateaux
             player = current;
             gate = new DuelGate { bounds = new Rect(470 + random.Next(220), 90 + random.Next(170), 36, 90), amount = random.Next(-1, 4), active = true };
             if (current == 0) wind = random.Next(-10, 11);
+            for (int i = 0; i < clouds.Length; i++) if (turn > clouds[i].expiresTurn) clouds[i].active = false;
             for (int slot = 0; slot < 5 && charges[player, aim[player].missile] <= 0; slot++) aim[player].missile = decks[player, slot];
             if (current == 0 && turnsTaken[0] % 3 == 0)
             {
@@ -253,6 +270,11 @@ namespace DuelDesChateaux
             DuelAim shot = aim[player];
             if (phase != DuelPhase.Aim || charges[player, shot.missile] <= 0) return false;
             charges[player, shot.missile]--;
+            ClearShots();
+            // The zone of this seat's last quake gives way now.
+            DuelQuake quake = quakes[player];
+            quakes[player].active = false;
+            if (quake.active) Blast(player, Array.FindIndex(missiles, m => m.mechanism == MissileMechanism.GroundShock), quake.point, -1, quake.stats, quake.stats.damage, DuelBurstKind.Quake);
             message = "Tir !";
             if (++shots[player] % 3 == 0)
             {
@@ -260,7 +282,6 @@ namespace DuelDesChateaux
                 repairs[player]++;
                 message += " Ravitaillement : munitions de base rechargées, +1 réparation.";
             }
-            ClearShots();
             Launch(projectiles[0], player, shot.missile, Muzzle(player, shot.angle), InitialVelocity(player, shot.angle, shot.power));
             trail.Add(projectiles[0].position);
             trailTick = 0;
@@ -270,7 +291,7 @@ namespace DuelDesChateaux
 
         static void Launch(DuelProjectile p, int owner, int missile, Vector2 origin, Vector2 velocity)
         {
-            p.active = true; p.owner = owner; p.missile = missile; p.fragment = p.ghostUsed = p.gated = false;
+            p.active = true; p.owner = owner; p.missile = missile; p.fragment = p.ghostUsed = p.gated = false; p.bounces = 0;
             p.origin = p.position = origin; p.launch = p.velocity = velocity; p.age = p.ghostUntil = 0; p.visualScale = 1f;
         }
 
@@ -322,6 +343,18 @@ namespace DuelDesChateaux
 
         void Move(DuelProjectile p, float dt)
         {
+            MissileDefinition definition = missiles[p.missile];
+            MissileMechanism mechanism = definition.mechanism;
+            MissileStats stats = Stats(p.owner, p.missile);
+            // The sticky star's balls wait where they stuck, then blow up.
+            if (mechanism == MissileMechanism.StickyStar && p.fragment)
+            {
+                if ((p.age += dt) >= .5f) { p.active = false; Blast(p.owner, p.missile, p.position, -1, stats, stats.damage, DuelBurstKind.Explosion); }
+                return;
+            }
+            // Inside an enemy cloud a missile runs its course 40 % slower.
+            foreach (DuelCloud cloud in clouds)
+                if (cloud.active && cloud.owner != p.owner && Vector2.Distance(cloud.point, p.position) <= 35) { dt *= .6f; break; }
             Vector2 from = p.position;
             p.age += dt;
             p.position = p.origin + p.launch * p.age + Drift * (p.age * p.age);
@@ -330,22 +363,59 @@ namespace DuelDesChateaux
             {
                 p.gated = true;
                 if (gate.amount < 0) { p.active = false; message = "Le portail absorbe le tir."; return; }
-                for (int added = 0; added < gate.amount; added++)
-                {
-                    DuelProjectile extra = Array.Find(projectiles, x => !x.active);
-                    if (extra == null) break;
-                    // The copies fan out a few degrees above and below the original course.
-                    float turnBy = (added % 2 == 0 ? 1 : -1) * 7f * ((added + 2) / 2) * Mathf.Deg2Rad;
-                    Vector2 v = new Vector2(p.velocity.x * Mathf.Cos(turnBy) - p.velocity.y * Mathf.Sin(turnBy), p.velocity.x * Mathf.Sin(turnBy) + p.velocity.y * Mathf.Cos(turnBy));
-                    Launch(extra, p.owner, p.missile, p.position, v);
-                    extra.gated = true;
-                }
+                // The copies fan out a few degrees above and below the original course.
+                for (int added = 0; added < gate.amount; added++) Copy(p, (added % 2 == 0 ? 1 : -1) * 7f * ((added + 2) / 2));
                 if (gate.amount > 0) message = "Portail : +" + gate.amount + " missile" + (gate.amount > 1 ? "s" : "") + " !";
             }
-            Vector2 point;
-            int layer = Trace(from, p.position, out point);
-            if (layer >= 0) Explode(p, point, layer);
+            if (mechanism == MissileMechanism.Split && !p.fragment && p.age >= 2f)
+            {
+                p.fragment = true;
+                Copy(p, 10f); Copy(p, -10f);
+                AddBurst(p.position, p.position, p.missile, -1, 10, DuelBurstKind.Split);
+            }
+            if (mechanism == MissileMechanism.Balloon && !p.fragment && p.age >= 3f) { Confetti(p); return; }
+            Vector2 point = p.position;
+            if (mechanism == MissileMechanism.CastlePiercing)
+            {
+                // The needle damages each castle it enters and flies on.
+                int side = Trace(from, p.position, out point, 0);
+                if (side >= 0 && side < 2 && !Solid(side, from))
+                {
+                    Hit(p.owner, p.missile, side, stats.damage);
+                    Report();
+                    AddBurst(point, point, p.missile, side, stats.castleRadius, DuelBurstKind.Pierce);
+                }
+            }
+            int layer = p.ghostUsed && p.age < p.ghostUntil ? -1 : Trace(from, p.position, out point, mechanism == MissileMechanism.CastlePiercing || mechanism == MissileMechanism.Grapple ? 2 : 0);
+            if (layer >= 0) Impact(p, point, layer, stats, definition);
             else if (p.position.x < 0 || p.position.x >= Width || p.position.y >= Height) p.active = false;
+        }
+
+        /// <summary>A copy of the missile from its place, its course turned by some degrees (none when all 16 fly).</summary>
+        void Copy(DuelProjectile p, float degrees)
+        {
+            DuelProjectile extra = Array.Find(projectiles, x => !x.active);
+            if (extra == null) return;
+            float r = degrees * Mathf.Deg2Rad;
+            Vector2 v = p.velocity;
+            Launch(extra, p.owner, p.missile, p.position, new Vector2(v.x * Mathf.Cos(r) - v.y * Mathf.Sin(r), v.x * Mathf.Sin(r) + v.y * Mathf.Cos(r)));
+            extra.gated = p.gated;
+            extra.fragment = p.fragment;
+        }
+
+        /// <summary>The balloon bursts into 8 to 10 confetti that fall within 45° of the vertical.</summary>
+        void Confetti(DuelProjectile p)
+        {
+            p.active = false;
+            for (int i = 8 + random.Next(3); i > 0; i--)
+            {
+                DuelProjectile bit = Array.Find(projectiles, x => !x.active);
+                if (bit == null) return;
+                float a = (random.Next(91) - 45) * Mathf.Deg2Rad;
+                Launch(bit, p.owner, p.missile, p.position, new Vector2(Mathf.Sin(a), Mathf.Cos(a)) * (60 + random.Next(61)));
+                bit.fragment = bit.gated = true;
+                bit.visualScale = .5f;
+            }
         }
 
         bool InGate(Vector2 point)
@@ -353,15 +423,16 @@ namespace DuelDesChateaux
             return point.x >= gate.bounds.xMin && point.x <= gate.bounds.xMax && point.y >= gate.bounds.yMin && point.y <= gate.bounds.yMax;
         }
 
-        /// <summary>The first solid point on the segment, one pixel at a time: the layer hit (castles first) or −1.</summary>
-        int Trace(Vector2 from, Vector2 to, out Vector2 point)
+        bool Solid(int layer, Vector2 point) { return surfaces[layer].Solid(Mathf.FloorToInt(point.x), Mathf.FloorToInt(point.y)); }
+
+        /// <summary>The first solid point on the segment, one pixel at a time: the layer hit (from layer `first` on, castles first) or −1.</summary>
+        int Trace(Vector2 from, Vector2 to, out Vector2 point, int first = 0)
         {
             int count = Mathf.Max(1, Mathf.CeilToInt(Vector2.Distance(from, to)));
             for (int i = 1; i <= count; i++)
             {
                 point = from + (to - from) * (i / (float)count);
-                int x = Mathf.FloorToInt(point.x), y = Mathf.FloorToInt(point.y);
-                for (int layer = 0; layer < 4; layer++) if (surfaces[layer].Solid(x, y)) return layer;
+                for (int layer = first; layer < 4; layer++) if (Solid(layer, point)) return layer;
             }
             point = to;
             return -1;
@@ -378,31 +449,165 @@ namespace DuelDesChateaux
             return surfaces[layer].Carve(hole);
         }
 
-        /// <summary>
-        /// Explosion: carves the castles with castleRadius, the obstacles with wallRadius and the
-        /// ground with groundRadius; every castle the blast bites (or the one hit) loses damage hp.
-        /// </summary>
-        void Explode(DuelProjectile p, Vector2 point, int layer)
+        /// <summary>A missile meets matter (layer hit) at point: what happens depends on its mechanism.</summary>
+        void Impact(DuelProjectile p, Vector2 point, int layer, MissileStats stats, MissileDefinition definition)
         {
+            int damage = stats.damage;
+            Vector2 band = Vector2.zero;
             p.active = false;
             p.position = point;
-            MissileStats stats = Stats(p.owner, p.missile);
+            switch (definition.mechanism)
+            {
+                case MissileMechanism.Ghost when !p.ghostUsed:
+                    // Passes through matter for 0.8 s, then is solid again.
+                    p.active = p.ghostUsed = true;
+                    p.ghostUntil = p.age + .8f;
+                    return;
+                case MissileMechanism.Ricochet when layer > 1 && p.bounces < 3:
+                {
+                    // Bounces off the scenery: the normal points away from the solid pixels around.
+                    Vector2 normal = Vector2.zero;
+                    for (int dy = -3; dy <= 3; dy++)
+                        for (int dx = -3; dx <= 3; dx++)
+                        {
+                            Vector2 at = point + new Vector2(dx, dy);
+                            if (Trace(at, at, out _) >= 0) normal -= new Vector2(dx, dy);
+                        }
+                    normal = normal == Vector2.zero ? p.velocity / -p.velocity.magnitude : normal / normal.magnitude;
+                    p.bounces++;
+                    p.active = true;
+                    p.origin = p.position = point + normal * 3f;
+                    p.launch = p.velocity = (p.velocity - normal * (2f * (p.velocity.x * normal.x + p.velocity.y * normal.y))) * .7f;
+                    p.age = 0;
+                    AddBurst(point, point, p.missile, -1, 8, DuelBurstKind.Bounce);
+                    return;
+                }
+                case MissileMechanism.Ricochet:
+                    damage *= 1 + p.bounces;
+                    break;
+                case MissileMechanism.Drill:
+                case MissileMechanism.Penetrating:
+                {
+                    // Digs on along its course, 0.2 s at its contact speed (Penetrating:
+                    // penetrationDistance, then explodes), with no explosion.
+                    Vector2 course = p.velocity / p.velocity.magnitude;
+                    float length = definition.mechanism == MissileMechanism.Drill ? p.velocity.magnitude * .2f : definition.penetrationDistance;
+                    int[] radius = { stats.castleRadius, stats.castleRadius, stats.wallRadius, stats.groundRadius };
+                    bool[] bitten = new bool[2];
+                    // Discs one pixel more than their radius apart, each where matter is left.
+                    for (int l = 0; l < 4; l++)
+                        for (float d = 0; radius[l] > 0 && d <= length; d += radius[l] + 1)
+                            if (Solid(l, point + course * d) && Carve(l, new DuelHole { center = point + course * d, radius = radius[l], damage = stats.environmentDamage }) > 0 && l < 2) bitten[l] = true;
+                    for (int side = 0; side < 2; side++) if (bitten[side]) Hit(p.owner, p.missile, side, damage);
+                    Report();
+                    if (definition.mechanism == MissileMechanism.Penetrating) Blast(p.owner, p.missile, point + course * length, -1, stats, damage, DuelBurstKind.Explosion);
+                    return;
+                }
+                case MissileMechanism.GroundShock:
+                    quakes[p.owner] = new DuelQuake { active = true, owner = p.owner, point = point, stats = stats };
+                    AddBurst(point, point, p.missile, layer < 2 ? layer : -1, stats.groundRadius, DuelBurstKind.Quake);
+                    message = "Secousse ! La zone cédera au prochain tir.";
+                    return;
+                case MissileMechanism.Egg:
+                {
+                    int slot = Mathf.Max(0, Array.FindIndex(eggs, e => !e.active));
+                    eggs[slot] = new DuelEgg { active = true, owner = p.owner, missile = p.missile, placedTurn = turn, point = point, stats = stats };
+                    message = "Œuf posé : un autre missile le fera éclater.";
+                    return;
+                }
+                case MissileMechanism.StickyStar when !p.fragment:
+                {
+                    // Three balls stick around the impact, within a radius of 45.
+                    int turnBy = random.Next(360);
+                    for (int i = 0; i < 3; i++)
+                    {
+                        DuelProjectile ball = Array.Find(projectiles, x => !x.active);
+                        if (ball == null) break;
+                        float a = (turnBy + 120 * i) * Mathf.Deg2Rad;
+                        Launch(ball, p.owner, p.missile, point + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * (20 + random.Next(26)), Vector2.zero);
+                        ball.fragment = ball.gated = true;
+                    }
+                    return;
+                }
+                case MissileMechanism.Balloon when !p.fragment:
+                    Confetti(p);
+                    return;
+                case MissileMechanism.Grapple:
+                    // Opens at 360° on the scenery: a diameter of wallRadius.
+                    stats.wallRadius = (stats.wallRadius + 1) / 2;
+                    stats.groundRadius = (stats.groundRadius + 1) / 2;
+                    break;
+                case MissileMechanism.Hammer:
+                    band = new Vector2(10, 40);
+                    break;
+                case MissileMechanism.Cloud:
+                {
+                    int slot = Mathf.Max(0, Array.FindIndex(clouds, c => !c.active));
+                    clouds[slot] = new DuelCloud { active = true, owner = p.owner, expiresTurn = turn + 2, point = point };
+                    break;
+                }
+            }
+            Blast(p.owner, p.missile, point, layer, stats, damage, DuelBurstKind.Explosion, band);
+            if (definition.mechanism == MissileMechanism.Paint && layer < 2) paint[layer] = p.owner;
+        }
+
+        /// <summary>
+        /// A blast: first sets off the eggs it reaches, then carves the castles with castleRadius,
+        /// the obstacles with wallRadius and the ground with groundRadius (or, for a band, a
+        /// rectangle of the scenery below the point); every castle bitten (or the one hit) loses
+        /// damage hp.
+        /// </summary>
+        void Blast(int owner, int missile, Vector2 point, int layer, MissileStats stats, int damage, DuelBurstKind kind, Vector2 band = default(Vector2))
+        {
             int[] radius = { stats.castleRadius, stats.castleRadius, stats.wallRadius, stats.groundRadius };
+            float reach = Mathf.Max(Mathf.Max(12, band.y), Mathf.Max(stats.castleRadius, stats.groundRadius));
+            for (int i = 0; i < eggs.Length; i++)
+            {
+                DuelEgg egg = eggs[i];
+                if (!egg.active || Vector2.Distance(egg.point, point) > reach) continue;
+                // 15 / 30 / 45 at level 1, after 1 / 2 / 3 turns at most.
+                eggs[i].active = false;
+                Blast(egg.owner, egg.missile, egg.point, -1, egg.stats, egg.stats.damage * Mathf.Clamp(turn - egg.placedTurn, 1, 3), DuelBurstKind.Explosion);
+            }
             bool[] bitten = new bool[2];
             for (int l = 0; l < 4; l++)
-                if (radius[l] > 0 && Carve(l, new DuelHole { center = point, radius = radius[l], damage = stats.environmentDamage }) > 0 && l < 2) bitten[l] = true;
+            {
+                DuelHole hole = l > 1 && band != Vector2.zero ? new DuelHole { center = point + new Vector2(0, band.y / 2), size = band, damage = stats.environmentDamage }
+                    : new DuelHole { center = point, radius = radius[l], damage = stats.environmentDamage };
+                if ((hole.radius > 0 || hole.size != Vector2.zero) && Carve(l, hole) > 0 && l < 2) bitten[l] = true;
+            }
+            for (int side = 0; side < 2; side++) if (side == layer || bitten[side]) Hit(owner, missile, side, damage);
+            Report();
+            AddBurst(point, point, missile, layer < 2 ? layer : -1, reach, kind);
+        }
+
+        /// <summary>
+        /// A castle loses damage hp (+50 % and the mark used up when the shooter's paint marks
+        /// it, never under 0); a life-stealing missile gives its owner half the hp really taken.
+        /// </summary>
+        void Hit(int owner, int missile, int side, int damage)
+        {
+            if (paint[side] == owner) { damage = MissileDefinition.Round(damage * 1.5f); paint[side] = -1; }
+            int lost = Mathf.Min(hp[side], damage);
+            hp[side] -= lost;
+            dealt[side] = Mathf.Max(0, dealt[side]) + lost;
+            if (side == owner || missiles[missile].mechanism != MissileMechanism.LifeSteal) return;
+            hp[owner] = Mathf.Min(maxHp[owner], hp[owner] + lost / 2);
+            AddBurst(cannonOrigins[side], cannonOrigins[owner], missile, side, 10, DuelBurstKind.Drain);
+        }
+
+        void Report()
+        {
             string hit = "";
             for (int side = 0; side < 2; side++)
-            {
-                if (side != layer && !bitten[side]) continue;
-                int lost = Mathf.Min(hp[side], stats.damage);
-                hp[side] -= lost;
-                hit += (hit.Length > 0 ? " " : "") + (ai && side == 0 ? "Ton château" : "Château de " + Name(side)) + " touché : −" + lost + " PV.";
-            }
+                if (dealt[side] >= 0) hit += (hit.Length > 0 ? " " : "") + (ai && side == 0 ? "Ton château" : "Château de " + Name(side)) + " touché : −" + dealt[side] + " PV.";
             message = hit.Length > 0 ? hit : "Impact dans le décor.";
-            int slot = Array.FindIndex(explosions, e => !e.active);
-            if (slot < 0) slot = 0;
-            explosions[slot] = new DuelExplosion { point = point, destination = point, active = true, missile = p.missile, target = layer < 2 ? layer : -1, visualRadius = Mathf.Max(stats.castleRadius, stats.groundRadius), kind = DuelBurstKind.Explosion };
+        }
+
+        void AddBurst(Vector2 point, Vector2 destination, int missile, int target, float radius, DuelBurstKind kind)
+        {
+            int slot = Mathf.Max(0, Array.FindIndex(explosions, e => !e.active));
+            explosions[slot] = new DuelExplosion { point = point, destination = destination, active = true, missile = missile, target = target, visualRadius = radius, kind = kind };
         }
 
         /// <summary>

@@ -3,45 +3,115 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine.Networking
 {
+    /// <summary>Keeps the body in memory, as Unity's DownloadHandlerBuffer.</summary>
     public class DownloadHandler
     {
-        internal byte[] data = Array.Empty<byte>();
-        public string text => Encoding.UTF8.GetString(data);
+        MemoryStream buffer;
+        public string text => buffer == null ? "" : Encoding.UTF8.GetString(buffer.ToArray());
+        internal virtual Stream Open() => buffer = new MemoryStream();
+        internal virtual void Aborted() { }
     }
 
     public sealed class DownloadHandlerFile : DownloadHandler
     {
-        public DownloadHandlerFile(string path) { }
+        readonly string path;
+        public DownloadHandlerFile(string path) { this.path = path; }
         public bool removeFileOnAbort { get; set; }
+        internal override Stream Open() => File.Create(path);
+        internal override void Aborted() { if (removeFileOnAbort) File.Delete(path); }
     }
 
-    public sealed class UnityWebRequestAsyncOperation : AsyncOperation { }
+    public sealed class UnityWebRequestAsyncOperation : AsyncOperation
+    {
+        internal Task transfer;
+        public override bool isDone => transfer.IsCompleted;
+    }
 
-    /// <summary>Minimal for now: no transfer is made; every request ends at once as a connection error.</summary>
+    /// <summary>
+    /// Reads file:// addresses with File streams and https:// ones with HttpClient, on a worker
+    /// thread; the coroutine polls isDone. A failed transfer (missing file, network, HTTP error,
+    /// a redirect beyond redirectLimit, timeout, Abort) ends with an error result.
+    /// </summary>
     public sealed class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
         public const string kHttpVerbGET = "GET";
-        public UnityWebRequest(Uri uri, string method) { }
+        readonly Uri uri;
+        readonly string method;
+        readonly Dictionary<string, string> headers = new Dictionary<string, string>();
+        readonly CancellationTokenSource cancel = new CancellationTokenSource();
+        Task transfer;
+        long received;
+
+        public UnityWebRequest(Uri uri, string method) { this.uri = uri; this.method = method; }
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(new Uri(uri), kHttpVerbGET) { downloadHandler = new DownloadHandler() };
+        /// <summary>Seconds; 0 waits for ever.</summary>
         public int timeout { get; set; }
         public int redirectLimit { get; set; } = 32;
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; } = Result.InProgress;
-        public ulong downloadedBytes { get; private set; }
-        public void SetRequestHeader(string name, string value) { }
+        public ulong downloadedBytes => (ulong)Interlocked.Read(ref received);
+        public void SetRequestHeader(string name, string value) => headers[name] = value;
+
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            result = Result.ConnectionError;
-            return new UnityWebRequestAsyncOperation { finished = true };
+            if (timeout > 0) cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
+            transfer = Task.Run(() => Transfer(cancel.Token));
+            return new UnityWebRequestAsyncOperation { transfer = transfer };
         }
-        public void Abort() { }
-        public void Dispose() { }
+
+        async Task Transfer(CancellationToken token)
+        {
+            HttpClient client = null;
+            try
+            {
+                Stream input;
+                if (uri.IsFile) input = File.OpenRead(uri.LocalPath);
+                else
+                {
+                    client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = redirectLimit > 0, MaxAutomaticRedirections = Math.Max(1, redirectLimit) }) { Timeout = Timeout.InfiniteTimeSpan };
+                    var message = new HttpRequestMessage(new HttpMethod(method), uri);
+                    foreach (var header in headers) message.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                    HttpResponseMessage response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, token);
+                    // A redirect left unfollowed fails as Unity's "Redirect limit exceeded".
+                    if (!response.IsSuccessStatusCode) { result = (int)response.StatusCode < 400 ? Result.ConnectionError : Result.ProtocolError; return; }
+                    input = await response.Content.ReadAsStreamAsync(token);
+                }
+                var chunk = new byte[65536];
+                using (input)
+                using (Stream output = downloadHandler?.Open() ?? Stream.Null)
+                    for (int n; (n = await input.ReadAsync(chunk, token)) > 0;)
+                    {
+                        await output.WriteAsync(chunk.AsMemory(0, n), token);
+                        Interlocked.Add(ref received, n);
+                    }
+                result = Result.Success;
+            }
+            catch (Exception)
+            {
+                result = Result.ConnectionError;
+                if (token.IsCancellationRequested) downloadHandler?.Aborted();
+            }
+            finally { client?.Dispose(); }
+        }
+
+        /// <summary>Stops a transfer in progress (as a timeout does) and waits for it to end; nothing once it has ended.</summary>
+        public void Abort()
+        {
+            if (transfer == null || transfer.IsCompleted) return;
+            cancel.Cancel();
+            transfer.Wait();
+        }
+
+        public void Dispose() => Abort();
     }
 }
 

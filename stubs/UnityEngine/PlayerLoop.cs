@@ -159,6 +159,7 @@ namespace UnityEngine
                 fixedAccumulator -= Time.fixedDeltaTime;
                 Time.BeginFixedStep();
                 Each("FixedUpdate");
+                Physics.Simulate(Time.fixedDeltaTime);
                 Time.EndFixedStep();
             }
             Each("Update");

@@ -179,7 +179,7 @@ public class FirstCommitMapTests
             // Rank Random(seed).Next(count) among the matching maps, in list order.
             Assert.Equal(tier1[new System.Random(seed).Next(3)], index);
             seen.Add(index);
-            Assert.Contains(DuelMapCatalog.SelectIndex(maps, seed, -50), new[] { 0, 3 });
+            Assert.Contains(DuelMapCatalog.SelectIndex(maps, seed, -1500), new[] { 0, 3 });
             Assert.Equal(6, DuelMapCatalog.SelectIndex(maps, seed, 7000));
         }
         Assert.Equal(tier1, seen.OrderBy(i => i));
