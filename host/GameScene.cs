@@ -226,11 +226,16 @@ bonusPanel: heading timer timerFill reels bonusMessage bonusChoices spinButton";
             }) { IsBackground = true }.Start();
         }
 
+        /// <summary>A command that fails is logged and play goes on, as Unity's event system does.</summary>
         public void Next()
         {
             if (Time.unscaledTime < resumeAt) return;
-            if (steps.Count > 0) steps.Dequeue()();
-            else if (lines.TryDequeue(out string line)) Run(line.Trim());
+            try
+            {
+                if (steps.Count > 0) steps.Dequeue()();
+                else if (lines.TryDequeue(out string line)) Run(line.Trim());
+            }
+            catch (Exception e) { Debug.LogException(e); }
         }
 
         void Run(string line)

@@ -31,6 +31,11 @@ namespace DuelDesChateaux
         public DuelExplosion[] explosions;
         public DuelGate gate;
         public Vector2[] trail;
+        /// <summary>The special missiles' lasting effects; paint[castle] is the seat whose mark it bears, −1 for none.</summary>
+        public DuelCloud[] clouds;
+        public DuelEgg[] eggs;
+        public DuelQuake[] quakes;
+        public int[] paint;
         /// <summary>
         /// The new carves, layer after layer: holeCount[layer] of them, which are that layer's
         /// holes from index holeStart[layer] on (0 in a full state: replay them on a restored terrain).
@@ -51,7 +56,8 @@ namespace DuelDesChateaux
                 bonusSelections = sim.bonusSelections.ToArray(), charges = sim.charges.Cast<int>().ToArray(),
                 decks = sim.decks.Cast<int>().ToArray(), aim = sim.aim.ToArray(), bonusOffers = sim.bonusOffers.ToArray(),
                 projectiles = sim.projectiles.ToArray(), explosions = sim.explosions.ToArray(), gate = sim.gate,
-                trail = sim.trail.ToArray(), holeStart = new int[4], holeCount = new int[4]
+                trail = sim.trail.ToArray(), clouds = sim.clouds.ToArray(), eggs = sim.eggs.ToArray(), quakes = sim.quakes.ToArray(),
+                paint = sim.paint.ToArray(), holeStart = new int[4], holeCount = new int[4]
             };
             var holes = new List<DuelHole>();
             for (int layer = 0; layer < 4; layer++)

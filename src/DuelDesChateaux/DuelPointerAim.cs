@@ -20,29 +20,29 @@ namespace DuelDesChateaux
         public bool HasValidAim { get; private set; }
         /// <summary>World coordinates, y down.</summary>
         public Vector2 AimPoint { get; private set; }
-        DuelBattleCamera Camera { get { return controller.arena.cameraControl; } }
+        DuelBattleCamera CameraControl { get { return controller.arena.cameraControl; } }
 
         public void OnPointerDown(PointerEventData data)
         {
-            if (Camera) Camera.PointerDown(data);
+            if (CameraControl) CameraControl.PointerDown(data);
             else if (data.button == PointerEventData.InputButton.Left && controller.CanPlayerAim) BeginAim(data);
         }
 
         public void OnDrag(PointerEventData data)
         {
-            if (Camera) Camera.PointerDrag(data);
+            if (CameraControl) CameraControl.PointerDrag(data);
             else if (IsAiming) DragAim(data);
         }
 
         public void OnPointerUp(PointerEventData data)
         {
-            if (Camera) Camera.PointerUp(data);
+            if (CameraControl) CameraControl.PointerUp(data);
             else if (IsAiming) ReleaseAim(data);
         }
 
         public void OnScroll(PointerEventData data)
         {
-            if (Camera) Camera.Scroll(data);
+            if (CameraControl) CameraControl.Scroll(data);
         }
 
         public void CancelAim()

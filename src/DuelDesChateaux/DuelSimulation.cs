@@ -72,8 +72,8 @@ namespace DuelDesChateaux
 
     /// <summary>
     /// The duel's rules, shared by the offline game and the dedicated server: terrain layers,
-    /// cannons, flight at a fixed step, turns, bonus rounds, ammunition, wind, the gate and the AI.
-    /// World 1200×660, y down, ground row 455.
+    /// cannons, flight at a fixed step, turns, bonus rounds, ammunition, wind, the gate, the
+    /// missiles' mechanisms and the AI. World 1200×660, y down, ground row 455.
     /// </summary>
     public sealed class DuelSimulation
     {
@@ -262,7 +262,8 @@ namespace DuelDesChateaux
         MissileStats Stats(int player, int missile) { return missiles[missile].AtLevel(Level(player, missile)); }
 
         /// <summary>
-        /// Fires aim[player] with one charge of its missile. Every third shot brings a supply:
+        /// Fires aim[player] with one charge of its missile, after the seat's quake zone gives
+        /// way. Every third shot brings a supply:
         /// each deck missile without ammunition gets its base charge back, and one repair.
         /// </summary>
         public bool Fire()
@@ -271,7 +272,6 @@ namespace DuelDesChateaux
             if (phase != DuelPhase.Aim || charges[player, shot.missile] <= 0) return false;
             charges[player, shot.missile]--;
             ClearShots();
-            // The zone of this seat's last quake gives way now.
             DuelQuake quake = quakes[player];
             quakes[player].active = false;
             if (quake.active) Blast(player, Array.FindIndex(missiles, m => m.mechanism == MissileMechanism.GroundShock), quake.point, -1, quake.stats, quake.stats.damage, DuelBurstKind.Quake);
