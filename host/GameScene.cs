@@ -25,7 +25,8 @@ menuPanel: homePanel deckPanel chestPanel wallets menuBar
 menuBar: homeButton deckButton chestButton
 deckButton: navigation
 chestButton: chestBadge
-homePanel: profileButton difficultyButton playButton homeHelp homeRecord menuMessage homeStage openHome pvp pve modeSwitch openRoad friendsBadge
+homePanel: profileButton difficultyButton playButton homeHelp homeRecord menuMessage homeStage openHome pvp pve modeSwitch openRoad friendsButton
+friendsButton: friendsBadge
 profileButton: homeAvatar profileName profileStats
 difficultyButton: difficultyTitle difficultyHelp
 homeStage: homeGround homeCastle homeCannon
@@ -157,6 +158,8 @@ bonusPanel: heading timer timerFill reels bonusMessage bonusChoices spinButton";
                 bool deck = i < game.deckSlots.Length;
                 DuelUIItem card = deck ? game.deckSlots[i] : game.collectionCards[i - game.deckSlots.Length];
                 Move(deck ? notices.deck[i] : notices.collection[i - game.deckSlots.Length], card.transform, "upgradeNotice");
+                // The collection's art is fixed per card; the code draws only the deck's.
+                if (!deck) card.artwork.sprite = game.missileIcons[i - game.deckSlots.Length];
                 if (!deck) Move(arsenal.collectionLevels[i - game.deckSlots.Length], SceneBuilder.Child("levelBadge", card.transform).transform, "collectionLevel");
                 var drag = card.gameObject.AddComponent<DuelArsenalCardDrag>();
                 drag.card = card;
@@ -166,6 +169,11 @@ bonusPanel: heading timer timerFill reels bonusMessage bonusChoices spinButton";
                 drags.Add(drag);
             }
             gestures.cards = drags.ToArray();
+            // The deck is a row of cards above the collection, whose content scrolls from the viewport's top.
+            for (int i = 0; i < game.deckSlots.Length; i++) DuelResponsiveRect.Place(game.deckSlots[i].transform, 15 + i * 103, 290, 98, 145, new Vector2(540, 976));
+            arsenal.collectionContent.anchorMin = arsenal.collectionContent.pivot = new Vector2(0, 1);
+            arsenal.collectionContent.anchorMax = Vector2.one;
+            notices.navigation.name = "upgradeNotice";
             gestures.ghost.gameObject.SetActive(false);
             // Each statistic of the sheet sits in a row beside its label, which the arsenal finds by name.
             for (int j = 0; j < mobile.detailStats.Length; j++)
@@ -174,16 +182,26 @@ bonusPanel: heading timer timerFill reels bonusMessage bonusChoices spinButton";
                 SceneBuilder.Child("Statistique", row.transform).AddComponent<Text>().raycastTarget = false;
                 Move(mobile.detailStats[j], row.transform, "detailStat");
             }
+            // The guide has one close button: the controller's.
+            UnityEngine.Object.Destroy(mobile.closeButtons[5].gameObject);
+            mobile.closeButtons[5] = game.closeInfoButton;
             GameObject[] closable = { mobile.profilePanel, mobile.difficultyPanel, mobile.detailPanel, mobile.chestDialog, mobile.rewardPanel, game.infoPanel };
             for (int i = 0; i < closable.Length; i++) Move(mobile.closeButtons[i], closable[i].transform, "close");
             var friends = game.GetComponent<DuelFriendsUI>();
+            // The friends' badge sits on the home screen's friends button, which opens their panel (an inspector listener in Unity).
+            var friendsButton = (RectTransform)scene.Node("friendsButton").transform;
+            friendsButton.anchorMin = friendsButton.anchorMax = new Vector2(.5f, .5f);
+            friendsButton.sizeDelta = new Vector2(160, 48);
+            friendsButton.gameObject.AddComponent<Image>();
+            friendsButton.gameObject.AddComponent<Button>().onClick.AddListener(friends.Open);
             foreach (DuelFriendSection section in new[] { friends.results, friends.invitations, friends.requests, friends.outgoing, friends.friends })
             {
                 // The page counter's parent is the pager that shows only when there are several pages.
                 Transform pager = SceneBuilder.Child("pager", section.root.transform).transform;
                 Move(section.page, pager, "page"); Move(section.previous, pager, "previous"); Move(section.next, pager, "next");
             }
-            // The minimap is laid out from its top-left corner.
+            // The minimap is laid out from its top-left corner, and the camera reads viewport points from it too.
+            arena.cameraControl.viewport.pivot = new Vector2(0, 1);
             RectTransform mini = arena.cameraControl.miniMap;
             mini.anchorMin = mini.anchorMax = mini.pivot = new Vector2(0, 1);
             mini.anchoredPosition = new Vector2(10, -105);
@@ -229,7 +247,8 @@ bonusPanel: heading timer timerFill reels bonusMessage bonusChoices spinButton";
         /// <summary>A command that fails is logged and play goes on, as Unity's event system does.</summary>
         public void Next()
         {
-            if (Time.unscaledTime < resumeAt) return;
+            // As in Unity, input comes once the first frame has run the Start calls.
+            if (Time.unscaledTime < resumeAt || Time.frameCount == 0) return;
             try
             {
                 if (steps.Count > 0) steps.Dequeue()();
@@ -257,18 +276,33 @@ bonusPanel: heading timer timerFill reels bonusMessage bonusChoices spinButton";
                     else Console.WriteLine("Champ introuvable : " + (words.Length > 1 ? words[1] : ""));
                     break;
                 case "drag":
-                    float[] p = line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                    float[] p = Numbers(line);
                     Vector2 from = new Vector2(p[0], p[1]), to = new Vector2(p[2], p[3]);
                     steps.Enqueue(() => StandInPlayer.PointerDown(from));
                     for (int i = 1; i <= 8; i++) { Vector2 at = Vector2.Lerp(from, to, i / 8f); steps.Enqueue(() => StandInPlayer.PointerMove(at)); }
                     steps.Enqueue(() => StandInPlayer.PointerUp(to));
                     break;
+                case "pinch":
+                    // Two fingers (pointers 0 and 1) press, their gap grows by FACTOR about their middle in eight moves, and both lift.
+                    float[] q = Numbers(line);
+                    Vector2 a = new Vector2(q[0], q[1]), b = new Vector2(q[2], q[3]), middle = (a + b) * .5f;
+                    Func<Vector2, float, Vector2> spread = (finger, t) => middle + (finger - middle) * Mathf.Lerp(1, q[4], t);
+                    steps.Enqueue(() => { StandInPlayer.PointerDown(a, 0); StandInPlayer.PointerDown(b, 1); });
+                    for (int i = 1; i <= 8; i++) { float t = i / 8f; steps.Enqueue(() => { StandInPlayer.PointerMove(spread(a, t), 0); StandInPlayer.PointerMove(spread(b, t), 1); }); }
+                    steps.Enqueue(() => { StandInPlayer.PointerUp(spread(a, 1), 0); StandInPlayer.PointerUp(spread(b, 1), 1); });
+                    break;
+                case "scroll":
+                    float[] w = Numbers(line);
+                    StandInPlayer.Scroll(new Vector2(w[0], w[1]), new Vector2(0, w[2]));
+                    break;
                 case "wait": resumeAt = Time.unscaledTime + float.Parse(words[1], CultureInfo.InvariantCulture); break;
                 case "show": Console.Write(Screen()); break;
                 case "quit": Application.Quit(); break;
-                default: Console.WriteLine("Commandes : click CHEMIN, type CHEMIN TEXTE, drag X1 Y1 X2 Y2, wait SECONDES, show, quit."); break;
+                default: Console.WriteLine("Commandes : click CHEMIN, type CHEMIN TEXTE, drag X1 Y1 X2 Y2, pinch X1 Y1 X2 Y2 FACTEUR, scroll X Y CRANS, wait SECONDES, show, quit."); break;
             }
         }
+
+        static float[] Numbers(string line) => line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
 
         /// <summary>A root's name, then child names: "Canvas/menuPanel/homePanel/playButton".</summary>
         static GameObject Find(string path)
@@ -279,11 +313,17 @@ bonusPanel: heading timer timerFill reels bonusMessage bonusChoices spinButton";
             return found ? found.gameObject : null;
         }
 
-        /// <summary>The screen: every active Text with its path, and every button that takes a click.</summary>
+        /// <summary>
+        /// The screen: every active Text, input field and image with a sprite (card frames left out), every
+        /// button that takes a click with its centre (screen pixels), the upgrade badges that show, and the
+        /// battle camera's view.
+        /// </summary>
         public static string Screen()
         {
             var screen = new StringBuilder("=== écran ===\n");
             foreach (GameObject root in StandInPlayer.Roots) Walk(root.transform, root.name, screen);
+            foreach (DuelBattleCamera view in UnityEngine.Object.FindObjectsOfType<DuelBattleCamera>())
+                if (view.isActiveAndEnabled) screen.AppendLine(string.Format(CultureInfo.InvariantCulture, "caméra : zoom {0:0.00}, centre {1:0} {2:0}", view.Zoom, view.Center.x, view.Center.y));
             return screen.ToString();
         }
 
@@ -292,8 +332,17 @@ bonusPanel: heading timer timerFill reels bonusMessage bonusChoices spinButton";
             if (!t.gameObject.activeSelf) return;
             var text = t.GetComponent<Text>();
             if (text && text.enabled && text.text.Length > 0) screen.AppendLine(path + " : " + text.text.Replace("\n", " ⏎ "));
+            var image = t.GetComponent<Image>();
+            if (image && image.enabled && image.sprite && image.sprite.name.Length > 0 && !t.GetComponent<Button>() && t.name != "background") screen.AppendLine(path + " [image " + image.sprite.name + "]");
+            var field = t.GetComponent<InputField>();
+            if (field && field.enabled) screen.AppendLine(path + " [champ] : " + field.text);
             var button = t.GetComponent<Button>();
-            if (button && button.enabled && button.IsInteractable()) screen.AppendLine(path + " [bouton]");
+            if (button && button.enabled && button.IsInteractable())
+            {
+                Vector3 centre = t.TransformPoint(((RectTransform)t).rect.center);
+                screen.AppendLine(path + " [bouton " + Mathf.RoundToInt(centre.x) + "," + Mathf.RoundToInt(centre.y) + "]");
+            }
+            if (t.name == "upgradeNotice" && image.enabled) screen.AppendLine(path + " [amélioration]");
             for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i), path + "/" + t.GetChild(i).name, screen);
         }
     }

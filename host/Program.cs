@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using UnityEngine;
 
 namespace DuelDesChateaux.Host
@@ -17,6 +18,8 @@ namespace DuelDesChateaux.Host
             // As a Unity player started headless, with -batchmode.
             Application.isBatchMode = args.Contains("-batchmode");
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; Application.Quit(); };
+            // A Unity player quits cleanly on SIGTERM too.
+            using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; Application.Quit(); });
             if (scene == "game") GameScene.Build(Option(args, "-layout") == "desktop");
             else if (scene == "server") ServerScene.Build(args);
             else if (scene == "updater") UpdaterScene.Build(args);

@@ -267,10 +267,10 @@ namespace DuelDesChateaux
         /// </summary>
         public void OpenPause() { if (game.battlePanel.activeSelf && !game.bonusPanel.activeSelf && !resultPanel.activeSelf) Open(pausePanel); }
         /// <summary>
-        /// The index is clamped to 0–9. RefreshDetail uses it directly as an index into the
+        /// The index is clamped to the catalog. RefreshDetail uses it directly as an index into the
         /// catalog, levels and icons.
         /// </summary>
-        public void ShowDetail(int missile) { selected = Mathf.Clamp(missile, 0, 9); Open(detailPanel); equipStrip.SetActive(false); detailActions.SetActive(true); RefreshDetail(); }
+        public void ShowDetail(int missile) { selected = Mathf.Clamp(missile, 0, game.catalog.missiles.Length - 1); Open(detailPanel); equipStrip.SetActive(false); detailActions.SetActive(true); RefreshDetail(); }
 
         public void StyleBonusCards(bool revealed)
         {

@@ -60,7 +60,7 @@ namespace DuelDesChateaux
         /// <summary>
         /// Counts a finished duel: a win gives +30 trophies and a chest ready 10 minutes later
         /// while a slot is free; a loss or an abandon costs 15 trophies (the count may go below
-        /// zero: every reader clamps it). Returns whether a chest was granted.
+        /// zero: the arena and map readers count it as 0). Returns whether a chest was granted.
         /// </summary>
         public bool RecordResult(bool victory, long now)
         {
