@@ -256,6 +256,7 @@ namespace DuelDesChateaux
             sim.aim = s.aim;
             if (keepAim) sim.aim[seat] = own;
             sim.bonusOffers = s.bonusOffers; sim.projectiles = s.projectiles; sim.explosions = s.explosions; sim.gate = s.gate;
+            sim.clouds = s.clouds; sim.eggs = s.eggs; sim.quakes = s.quakes; sim.paint = s.paint;
             sim.trail.Clear(); sim.trail.AddRange(s.trail);
             for (int layer = 0, first = 0; layer < 4; first += s.holeCount[layer++])
                 for (int i = 0; i < s.holeCount[layer]; i++)

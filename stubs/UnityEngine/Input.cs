@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum KeyCode { None = 0, Space = 32, LeftShift = 304 }
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { Locked = 1 }
 
     /// <summary>
     /// Plain state. Axes keep the last value set. A key, button or mouse button set down reads
@@ -24,7 +24,6 @@ namespace UnityEngine
 
         public static void SetAxis(string axisName, float value) => axes[axisName] = value;
         public static void SetKey(KeyCode key, bool down) => Set(key, down);
-        public static void SetButton(string buttonName, bool down) => Set(buttonName, down);
         public static void SetMouseButton(int button, bool down) => Set(button, down);
         static void Set(object input, bool down)
         {

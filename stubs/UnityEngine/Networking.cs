@@ -42,7 +42,7 @@ namespace UnityEngine.Networking
     /// </summary>
     public sealed class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
         public const string kHttpVerbGET = "GET";
         readonly Uri uri;
         readonly string method;

@@ -27,7 +27,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object o) => o is Object other ? this == other : o == null && !this;
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         /// <summary>Takes effect at the end of the frame (OnDisable, OnDestroy).</summary>
         public static void Destroy(Object obj) { if (obj) StandInPlayer.pendingDestroy.Add(obj); }
@@ -58,7 +57,6 @@ namespace UnityEngine
         internal bool self = true, persistent;
         public Transform transform { get; private set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;

@@ -245,8 +245,6 @@ namespace UnityEngine
             foreach (MonoBehaviour b in behaviours.ToArray())
                 if (b.awoken && !b.destroyed && b.gameObject.activeInHierarchy) Send(b, message, args);
         }
-        public static void SendApplicationPause(bool paused) => SendToActive("OnApplicationPause", paused);
-        public static void SendApplicationFocus(bool focus) => SendToActive("OnApplicationFocus", focus);
 
         /// <summary>For tests: destroys everything and resets Time, quit state, Screen, Input, EventSystem and scenes.</summary>
         public static void Reset()
@@ -337,9 +335,6 @@ namespace UnityEngine
         static readonly System.Random source = new System.Random();
         /// <summary>max exclusive; min when max &lt;= min.</summary>
         public static int Range(int min, int max) { lock (source) return max <= min ? min : source.Next(min, max); }
-        /// <summary>max inclusive.</summary>
-        public static float Range(float min, float max) { lock (source) return min + (max - min) * (float)source.NextDouble(); }
-        public static float value => Range(0f, 1f);
     }
 
     public static class GUIUtility
@@ -353,7 +348,7 @@ namespace UnityEngine.Scripting
     /// <summary>Backed by System.GC: an incremental cycle is one collection per call, generation 0, 1 then 2.</summary>
     public static class GarbageCollector
     {
-        public enum Mode { Disabled, Enabled, Manual }
+        public enum Mode { Disabled, Enabled }
         static int generation;
         public static bool isIncremental => true;
         public static Mode GCMode { get; set; } = Mode.Enabled;

@@ -6,10 +6,10 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Bilinear = 1 }
     public enum TextureFormat { RGBA32 = 4 }
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
+    public enum HorizontalWrapMode { Wrap }
+    public enum VerticalWrapMode { Truncate }
 
     public class Texture : Object
     {
@@ -61,8 +61,6 @@ namespace UnityEngine.UI
         readonly List<Vector3> positions = new List<Vector3>();
         readonly List<Color32> colors = new List<Color32>();
         readonly List<int> indices = new List<int>();
-        public int currentVertCount => positions.Count;
-        public int currentIndexCount => indices.Count;
         public void Clear() { positions.Clear(); colors.Clear(); indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0) { positions.Add(position); colors.Add(color); }
         public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
@@ -113,8 +111,8 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public enum Type { Simple, Sliced, Filled = 3 }
+        public enum FillMethod { Horizontal, Radial360 = 4 }
         float fill = 1f;
         public Sprite sprite { get; set; }
         public Sprite overrideSprite { get; set; }
