@@ -333,10 +333,10 @@ bonusPanel: heading timer timerFill reels bonusMessage bonusChoices spinButton";
             var text = t.GetComponent<Text>();
             if (text && text.enabled && text.text.Length > 0) screen.AppendLine(path + " : " + text.text.Replace("\n", " ⏎ "));
             var image = t.GetComponent<Image>();
-            if (image && image.enabled && image.sprite && image.sprite.name.Length > 0 && !t.GetComponent<Button>() && t.name != "background") screen.AppendLine(path + " [image " + image.sprite.name + "]");
+            var button = t.GetComponent<Button>();
+            if (image && image.enabled && image.sprite && image.sprite.name.Length > 0 && !button && t.name != "background") screen.AppendLine(path + " [image " + image.sprite.name + "]");
             var field = t.GetComponent<InputField>();
             if (field && field.enabled) screen.AppendLine(path + " [champ] : " + field.text);
-            var button = t.GetComponent<Button>();
             if (button && button.enabled && button.IsInteractable())
             {
                 Vector3 centre = t.TransformPoint(((RectTransform)t).rect.center);

@@ -14,24 +14,17 @@ namespace DuelDesChateaux.Host
     {
         static int Main(string[] args)
         {
-            string scene = Option(args, "-scene") ?? "game";
+            string scene = DuelDedicatedServer.Argument("-scene", "game");
             // As a Unity player started headless, with -batchmode.
             Application.isBatchMode = args.Contains("-batchmode");
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; Application.Quit(); };
             // A Unity player quits cleanly on SIGTERM too.
             using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; Application.Quit(); });
-            if (scene == "game") GameScene.Build(Option(args, "-layout") == "desktop");
+            if (scene == "game") GameScene.Build(DuelDedicatedServer.Argument("-layout", null) == "desktop");
             else if (scene == "server") ServerScene.Build(args);
             else if (scene == "updater") UpdaterScene.Build(args);
             else { Console.Error.WriteLine("Scène inconnue : " + scene + " (game, server ou updater)."); return 2; }
             return StandInPlayer.Run(scene == "server" ? null : new Commands(Console.In).Next);
-        }
-
-        /// <summary>The value after the option name, or null.</summary>
-        public static string Option(string[] args, string name)
-        {
-            int index = Array.IndexOf(args, name);
-            return index >= 0 && index + 1 < args.Length ? args[index + 1] : null;
         }
     }
 }

@@ -19,7 +19,7 @@ action: actionLabel";
 
         public static DuelContentUpdater Build(string[] args)
         {
-            bool desktop = Program.Option(args, "-layout") == "desktop";
+            bool desktop = DuelDedicatedServer.Argument("-layout", null) == "desktop";
             StandInPlayer.RegisterScene(EntryScene, () => GameScene.Build(desktop));
             var size = new Vector2(540, 976);
             Screen.width = (int)size.x; Screen.height = (int)size.y;
