@@ -32,7 +32,9 @@ namespace DuelDesChateaux
             this.directory = Path.GetFullPath(directory);
             Directory.CreateDirectory(this.directory);
             this.version = version;
-            token = maintenanceToken ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+            byte[] bytes = new byte[16];
+            RandomNumberGenerator.Fill(bytes);
+            token = maintenanceToken ?? BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
         }
 
         /// <summary>The new player shows in the status file on the next Poll.</summary>
@@ -65,7 +67,8 @@ namespace DuelDesChateaux
                 }
                 string status = Path.Combine(directory, StatusFile);
                 File.WriteAllText(status + ".tmp", JsonUtility.ToJson(server.AdminSnapshot(now, version, token), true));
-                File.Move(status + ".tmp", status, true);
+                if (File.Exists(status)) File.Replace(status + ".tmp", status, null);
+                else File.Move(status + ".tmp", status);
             }
             catch (Exception e)
             {

@@ -33,7 +33,9 @@ namespace DuelDesChateaux
         {
             newToken = token;
             if (!fresh) return string.IsNullOrEmpty(token) ? null : database.accounts.FirstOrDefault(a => a.tokenHash == Hash(token));
-            newToken = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)).Replace('+', '-').Replace('/', '_');
+            byte[] bytes = new byte[24];
+            RandomNumberGenerator.Fill(bytes);
+            newToken = Convert.ToBase64String(bytes).Replace('+', '-').Replace('/', '_');
             string publicId;
             do publicId = "CF-" + new string(Enumerable.Range(0, 8).Select(_ => Letters[RandomNumberGenerator.GetInt32(Letters.Length)]).ToArray());
             while (FindPublic(publicId) != null);

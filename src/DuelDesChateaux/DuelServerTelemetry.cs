@@ -158,7 +158,11 @@ namespace DuelDesChateaux
                     stream.Dispose();
                     // The oldest file is overwritten by the one before it.
                     for (int i = files - 1; i >= 1; i--)
-                        if (File.Exists(FilePath(i - 1))) File.Move(FilePath(i - 1), FilePath(i), true);
+                        if (File.Exists(FilePath(i - 1)))
+                        {
+                            File.Delete(FilePath(i));
+                            File.Move(FilePath(i - 1), FilePath(i));
+                        }
                     stream = Open(FileMode.Create);
                 }
                 stream.Write(bytes, 0, bytes.Length);

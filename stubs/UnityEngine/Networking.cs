@@ -83,7 +83,7 @@ namespace UnityEngine.Networking
                     HttpResponseMessage response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, token);
                     // A redirect left unfollowed fails as Unity's "Redirect limit exceeded".
                     if (!response.IsSuccessStatusCode) { result = (int)response.StatusCode < 400 ? Result.ConnectionError : Result.ProtocolError; return; }
-                    input = await response.Content.ReadAsStreamAsync(token);
+                    input = await response.Content.ReadAsStreamAsync();
                 }
                 var chunk = new byte[65536];
                 using (input)
