@@ -59,13 +59,16 @@ namespace DuelDesChateaux
         /// <summary>Sets the local seat's angle (5..85) and power (10..100) from the pull, while it is valid.</summary>
         public void DragAim(PointerEventData data)
         {
-            Vector2 local;
+            Vector2 local, inArena;
             RectTransformUtility.ScreenPointToLocalPointInRectangle(controller.arena.world, data.position, data.pressEventCamera, out local);
+            RectTransform viewport = (RectTransform)transform;
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(viewport, data.position, data.pressEventCamera, out inArena);
             AimPoint = new Vector2(local.x, -local.y);
             int seat = controller.LocalPlayer;
             DuelSimulation game = controller.Simulation;
             Vector2 pull = AimPoint - game.CannonPivot(seat);
-            HasValidAim = pull.magnitude >= OnCannon && AimPoint.x >= 0 && AimPoint.x < DuelSimulation.Width &&
+            // A point over the HUD may still map into the zoomed world: the arena's viewport must hold it too.
+            HasValidAim = pull.magnitude >= OnCannon && viewport.rect.Contains(inArena) && AimPoint.x >= 0 && AimPoint.x < DuelSimulation.Width &&
                 AimPoint.y >= 0 && AimPoint.y < DuelSimulation.Height;
             if (!HasValidAim) return;
             DuelAim aim = game.aim[seat];

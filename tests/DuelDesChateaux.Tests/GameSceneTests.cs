@@ -53,6 +53,13 @@ public class GameSceneTests : IDisposable
         for (int i = 0; i < 30; i++) StandInPlayer.Frame(1f / 60f);
         Vector2 cannon = game.Simulation.CannonPivot(0);
         Func<Vector2, Vector2> screen = p => Screen(game, p);
+        // A release over the HUD, out of the arena's viewport though inside the world, cancels.
+        Vector2 overHud = desktop ? new Vector2(54, 800) : new Vector2(100, 150);
+        StandInPlayer.PointerDown(screen(cannon));
+        StandInPlayer.PointerMove(overHud);
+        StandInPlayer.PointerUp(overHud);
+        Assert.Equal(DuelPhase.Aim, game.Simulation.phase);
+        Assert.Equal(0, game.Simulation.shots[0]);
         StandInPlayer.PointerDown(screen(cannon));
         StandInPlayer.PointerMove(screen(cannon + pull * .5f));
         StandInPlayer.PointerMove(screen(cannon + pull));
