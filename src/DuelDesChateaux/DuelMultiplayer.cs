@@ -149,6 +149,11 @@ namespace DuelDesChateaux
             // The server drops a connection after 15 s of silence.
             if (Time.unscaledTime >= nextPing) { nextPing = Time.unscaledTime + 5f; connection.Send(JsonUtility.ToJson(new DuelNetMessage { type = "ping" })); }
             if (InMatch) game.RenderNetwork(Time.deltaTime);
+        }
+
+        /// <summary>The open panel shows the status, also the reason a refused or lost connection was dropped.</summary>
+        void LateUpdate()
+        {
             if (!PanelOpen) return;
             quickButton.interactable = createButton.interactable = joinButton.interactable = CanCustomize;
             leaveButton.interactable = roomCode != null;
@@ -159,7 +164,7 @@ namespace DuelDesChateaux
         {
             Task<TcpClient> task = connecting;
             connecting = null;
-            if (task.IsFaulted) { Status = "Serveur injoignable : " + serverAddress; if (PanelOpen) statusText.text = Status; return; }
+            if (task.IsFaulted) { Status = "Serveur injoignable : " + serverAddress; return; }
             connection = new DuelTcpConnection(task.Result, 1 << 22);
             requests = pending = 0;
             nextPing = Time.unscaledTime + 5f;

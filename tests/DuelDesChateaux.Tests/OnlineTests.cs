@@ -156,6 +156,20 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
+    public void TheOpenPanelShowsALostOrRefusedConnection()
+    {
+        a.Open();
+        Until(() => a.quickButton.interactable);
+        foreach (DuelTcpConnection link in links.Values) link.Dispose();
+        Until(() => a.statusText.text == "Connexion au serveur perdue." && !a.quickButton.interactable);
+        // Play again reconnects, with a token this server does not know.
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(dir, "a"));
+        File.WriteAllText(Path.Combine(Application.persistentDataPath, "invite-en-ligne.txt"), "inconnu");
+        a.Open();
+        Until(() => a.statusText.text.StartsWith("Compte invité inconnu sur ce serveur.") && !a.createButton.interactable);
+    }
+
+    [Fact]
     public void QuickMatchResumesAfterAReconnect()
     {
         a.Open(); a.quickButton.onClick.Invoke();
