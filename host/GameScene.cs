@@ -173,6 +173,9 @@ bonusPanel: heading timer timerFill reels bonusMessage bonusChoices spinButton";
             for (int i = 0; i < game.deckSlots.Length; i++) DuelResponsiveRect.Place(game.deckSlots[i].transform, 15 + i * 103, 290, 98, 145, new Vector2(540, 976));
             arsenal.collectionContent.anchorMin = arsenal.collectionContent.pivot = new Vector2(0, 1);
             arsenal.collectionContent.anchorMax = Vector2.one;
+            // The collection's viewport is a masked scroll view over its content, as in the Unity scene.
+            arsenal.collectionViewport.gameObject.AddComponent<ScrollRect>().content = arsenal.collectionContent;
+            arsenal.collectionViewport.gameObject.AddComponent<RectMask2D>();
             notices.navigation.name = "upgradeNotice";
             gestures.ghost.gameObject.SetActive(false);
             // Each statistic of the sheet sits in a row beside its label, which the arsenal finds by name.
@@ -297,8 +300,9 @@ bonusPanel: heading timer timerFill reels bonusMessage bonusChoices spinButton";
                     break;
                 case "wait": resumeAt = Time.unscaledTime + float.Parse(words[1], CultureInfo.InvariantCulture); break;
                 case "show": Console.Write(Screen()); break;
+                case "background": StandInPlayer.Background(); break;
                 case "quit": Application.Quit(); break;
-                default: Console.WriteLine("Commandes : click CHEMIN, type CHEMIN TEXTE, drag X1 Y1 X2 Y2, pinch X1 Y1 X2 Y2 FACTEUR, scroll X Y CRANS, wait SECONDES, show, quit."); break;
+                default: Console.WriteLine("Commandes : click CHEMIN, type CHEMIN TEXTE, drag X1 Y1 X2 Y2, pinch X1 Y1 X2 Y2 FACTEUR, scroll X Y CRANS, wait SECONDES, show, background, quit."); break;
             }
         }
 
@@ -340,7 +344,9 @@ bonusPanel: heading timer timerFill reels bonusMessage bonusChoices spinButton";
             if (button && button.enabled && button.IsInteractable())
             {
                 Vector3 centre = t.TransformPoint(((RectTransform)t).rect.center);
-                screen.AppendLine(path + " [bouton " + Mathf.RoundToInt(centre.x) + "," + Mathf.RoundToInt(centre.y) + "]");
+                // A button that a mask clips away takes no click.
+                var mask = t.GetComponentInParent<RectMask2D>();
+                if (!mask || mask.IsRaycastLocationValid(new Vector2(centre.x, centre.y), null)) screen.AppendLine(path + " [bouton " + Mathf.RoundToInt(centre.x) + "," + Mathf.RoundToInt(centre.y) + "]");
             }
             if (t.name == "upgradeNotice" && image.enabled) screen.AppendLine(path + " [amélioration]");
             for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i), path + "/" + t.GetChild(i).name, screen);

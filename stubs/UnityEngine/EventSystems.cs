@@ -73,16 +73,17 @@ namespace UnityEngine.EventSystems
             {
                 if (!go.activeInHierarchy || !(go.GetComponent<Graphic>() is Graphic g) || !g.enabled || !g.raycastTarget) continue;
                 Vector3 local = g.rectTransform.InverseTransformPoint(point);
-                if (!g.rectTransform.rect.Contains(new Vector2(local.x, local.y)) || Blocked(go.transform)) continue;
+                if (!g.rectTransform.rect.Contains(new Vector2(local.x, local.y)) || Blocked(go.transform, eventData.position)) continue;
                 raycastResults.Add(new RaycastResult { gameObject = go });
             }
         }
 
-        static bool Blocked(Transform t)
+        static bool Blocked(Transform t, Vector2 point)
         {
             for (; t != null; t = t.parent)
                 foreach (Component c in t.gameObject.components)
-                    if (c is CanvasGroup group && group.enabled && !group.blocksRaycasts) return true;
+                    if (c is CanvasGroup group && group.enabled && !group.blocksRaycasts ||
+                        c is UI.RectMask2D mask && mask.enabled && !mask.IsRaycastLocationValid(point, null)) return true;
             return false;
         }
     }

@@ -19,7 +19,8 @@ namespace UnityEngine
         public static float GetAxisRaw(string axisName) => GetAxis(axisName);
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => pressed.Contains(key);
-        public static bool GetButtonDown(string buttonName) => pressed.Contains(buttonName);
+        /// <summary>As Unity's default input settings: the Jump button is the space key.</summary>
+        public static bool GetButtonDown(string buttonName) => buttonName == "Jump" && pressed.Contains(KeyCode.Space);
         public static bool GetMouseButtonDown(int button) => pressed.Contains(button);
 
         public static void SetAxis(string axisName, float value) => axes[axisName] = value;

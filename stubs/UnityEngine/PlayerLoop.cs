@@ -240,6 +240,13 @@ namespace UnityEngine
             DestroyPending();
         }
 
+        /// <summary>Stand-in only: the app goes to the background, as the player tells the scripts: focus lost, then paused.</summary>
+        public static void Background()
+        {
+            SendToActive("OnApplicationFocus", false);
+            SendToActive("OnApplicationPause", true);
+        }
+
         static void SendToActive(string message, params object[] args)
         {
             foreach (MonoBehaviour b in behaviours.ToArray())

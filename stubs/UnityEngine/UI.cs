@@ -174,14 +174,37 @@ namespace UnityEngine.UI
         public Graphic placeholder { get; set; }
     }
 
-    /// <summary>Plain state: the drag calls scroll nothing.</summary>
+    /// <summary>
+    /// A vertical scroll view whose own rect is its viewport: a drag moves the content (anchored
+    /// from the top) by the pointer's vertical travel, clamped so that the content fills the view.
+    /// </summary>
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
-        public float verticalNormalizedPosition { get; set; } = 1f;
-        public void OnBeginDrag(PointerEventData eventData) { }
-        public void OnDrag(PointerEventData eventData) { }
+        public RectTransform content;
+        float pointerStart, contentStart;
+
+        float Range => content ? Mathf.Max(0, content.rect.height - ((RectTransform)transform).rect.height) : 0;
+        /// <summary>1 at the top, 0 at the bottom.</summary>
+        public float verticalNormalizedPosition
+        {
+            get => Range > 0 ? 1 - content.anchoredPosition.y / Range : 1;
+            set { if (content) Scroll((1 - Mathf.Clamp01(value)) * Range); }
+        }
+        public void OnBeginDrag(PointerEventData eventData) { pointerStart = eventData.position.y; if (content) contentStart = content.anchoredPosition.y; }
+        public void OnDrag(PointerEventData eventData) { if (content) Scroll(contentStart + eventData.position.y - pointerStart); }
         public void OnEndDrag(PointerEventData eventData) { }
+        void Scroll(float y) => content.anchoredPosition = new Vector2(content.anchoredPosition.x, Mathf.Clamp(y, 0, Range));
+    }
+
+    /// <summary>Clips its children to its rect: the raycaster keeps only the points inside it.</summary>
+    public class RectMask2D : MonoBehaviour
+    {
+        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera)
+        {
+            Vector3 local = transform.InverseTransformPoint(sp);
+            return ((RectTransform)transform).rect.Contains(new Vector2(local.x, local.y));
+        }
     }
 
     public class Outline : MonoBehaviour { }

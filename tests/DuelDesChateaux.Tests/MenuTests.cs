@@ -113,11 +113,26 @@ public class MenuTests : IDisposable
         const string Equip = Sheet + "detailActions/detailEquip", Sort = Deck + "collectionHeader/sortButton";
         string[] s = Play(C + "menuPanel/menuBar/deckButton", Cards + "6/primary", Equip, Sheet + "equipStrip/equipChoices/2",
             Deck + "deckGroup/deckSlots/1/primary", Equip, Cards + "8/primary", "show", Equip,
-            "drag 270 130 64 614", "drag 64 614 476 614", Sort, "show", Sort, "show");
+            "drag 270 130 270 500", "show", "drag 476 288 64 614", "drag 64 614 476 614", Sort, "show", Sort, "show");
         Has(s[0], "CONFIRMER LE REMPLACEMENT", "À la place de Démolisseur");
-        Assert.Equal(new[] { 4, 8, 6, 3, 7 }, game.Profile.deck);
-        Has(s[1], "sortLabel : Tri : niveau ▾", "collectionCards/15/primary [bouton 64,284]");
-        Has(s[2], "sortLabel : Tri : dégâts ▾", "collectionCards/2/primary [bouton 64,284]");
+        // A vertical drag scrolls the collection to its last rows; the first ones are clipped away.
+        Has(s[1], "collectionCards/14/primary [bouton 476,288]", "collectionCards/17/primary [bouton 270,134]");
+        Assert.DoesNotContain("collectionCards/0/primary [bouton", s[1]);
+        // A sideways drag picks card 14 up and drops it on deck slot 0, which then swaps with slot 4.
+        Assert.Equal(new[] { 4, 8, 6, 3, 14 }, game.Profile.deck);
+        Has(s[2], "sortLabel : Tri : niveau ▾", "collectionCards/15/primary [bouton 64,284]");
+        Has(s[3], "sortLabel : Tri : dégâts ▾", "collectionCards/2/primary [bouton 64,284]");
+    }
+
+    [Fact]
+    public void GoingToTheBackgroundPausesTheDuelAndSaves()
+    {
+        Duel();
+        string save = Path.Combine(Application.persistentDataPath, "progression.json");
+        Assert.False(File.Exists(save));
+        string[] s = Play("background", "show");
+        Has(s[0], "pausePanel/pauseResume [bouton");
+        Assert.True(File.Exists(save));
     }
 
     [Fact]

@@ -39,8 +39,14 @@ namespace DuelDesChateaux.Tests
             Near(new Vector3(1, 0, -1) * (1 / MathF.Sqrt(2)), player.transform.forward);
             Assert.True(animator.GetBool("Grounded"));
 
+            // Space is also the Jump button.
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
             Input.SetKey(KeyCode.Space, true);
             Run(1);
+            Console.SetOut(console);
+            Assert.Contains("JUMP BUTTON OK", log.ToString());
             Input.SetKey(KeyCode.Space, false);
             Run(45);
             Assert.False(animator.GetBool("Grounded"));
