@@ -39,6 +39,11 @@ namespace DuelDesChateaux
         private readonly int[] drawnRevision = { -1, -1, -1, -1 };
         private float cameraX = 600, zoom = 1;
         /// <summary>
+        /// Prefab sizes of the projectile views and positions of the cannons, taken at the first
+        /// Render, before any scale or recoil is applied to them.
+        /// </summary>
+        private Vector2[] projectileSizes, cannonPositions;
+        /// <summary>
         /// Last simulation terrainRevision drawn; -1 makes the next Render walk every layer.
         /// </summary>
         private int revision = -1;
@@ -214,6 +219,7 @@ namespace DuelDesChateaux
                 world.anchoredPosition = new Vector2(600 - cameraX * zoom, 530 * (zoom - 1));
             }
 
+            if (cannonPositions == null) cannonPositions = Array.ConvertAll(cannons, cannon => cannon.anchoredPosition);
             for (int side = 0; side < 2; side++)
             {
                 if (castleSkins)
@@ -221,8 +227,11 @@ namespace DuelDesChateaux
                         cannons[side], cannonMuzzles[side], castleSkins.cannons[cannonStyles[side]],
                         side, game.CannonPivot(side), game.aim[side].angle);
                 else
+                {
+                    cannons[side].anchoredPosition = cannonPositions[side];
                     cannons[side].localEulerAngles = new Vector3(0, 0,
                         side == 0 ? game.aim[side].angle : 180 - game.aim[side].angle);
+                }
                 if (shotEffects)
                     cannons[side].anchoredPosition += shotEffects.RecoilOffset(side);
             }
@@ -277,6 +286,7 @@ namespace DuelDesChateaux
 
             missile.gameObject.SetActive(false);
             explosion.gameObject.SetActive(false);
+            if (projectileViews != null && projectileSizes == null) projectileSizes = Array.ConvertAll(projectileViews, view => view.sizeDelta);
             if (projectileViews != null) for (int i = 0; i < projectileViews.Length; i++)
             {
                 // Choisit l'image munition actif
@@ -284,6 +294,7 @@ namespace DuelDesChateaux
                 RectTransform view = projectileViews[i];
                 view.gameObject.SetActive(projectile.active);
                 if (!projectile.active) continue;
+                view.sizeDelta = projectileSizes[i];
                 if (missileCatalog)
                 {
                     MissileDefinition definition = missileCatalog.missiles[projectile.missile];
@@ -292,8 +303,8 @@ namespace DuelDesChateaux
                     if (projectile.fragment && definition.secondaryArtwork) image.sprite = definition.secondaryArtwork;
                     if (projectile.ghostUsed && projectile.age < projectile.ghostUntil) image.color = new Color(1,1,1,.35f);
                 }
-                // Scales after SetProjectileVisual sets the base size; without a catalog it
-                // multiplies the prefab's current size.
+                // Scales after SetProjectileVisual sets the base size; without a catalog or
+                // artwork the base is the prefab's size.
                 view.sizeDelta *= projectile.visualScale;
                 Position(view, projectile.position);
                 view.localEulerAngles = new Vector3(0, 0, Mathf.Atan2(-projectile.velocity.y, projectile.velocity.x) * Mathf.Rad2Deg);

@@ -103,7 +103,7 @@ namespace DuelDesChateaux
         {
             if (Target && Target.dropHighlight) Target.dropHighlight.enabled = false;
             Target = Operation(target, out _, out _) ? target : null;
-            if (Target) Target.dropHighlight.enabled = true;
+            if (Target && Target.dropHighlight) Target.dropHighlight.enabled = true;
         }
 
         public void End(DuelArsenalCardDrag source, PointerEventData e)

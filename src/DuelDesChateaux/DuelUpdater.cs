@@ -411,6 +411,8 @@ namespace DuelDesChateaux {
                 foreach (var old in Directory.GetFiles(cacheDirectory, "*.bundle"))
                     if (!used.Contains(Path.GetFileName(old))) File.Delete(old);
             } catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException) { }
+            // The game scene now uses the loaded bundles, so OnDestroy must not unload them.
+            loaded.Clear();
             Destroy(gameObject);
         }
         void ShowAction(string label, Action callback) { actionLabel.text = label; nextAction = callback; action.gameObject.SetActive(true); }

@@ -78,13 +78,25 @@ public class GameSceneTests : IDisposable
         Assert.Equal(45f, duel.aim[0].angle, 1);
         Assert.Equal(56.6f, duel.aim[0].power, 1);
         Assert.Equal(1, duel.shots[0]);
+        // Without the catalog's art or the castle skins, a half-size projectile keeps its size
+        // from frame to frame and the cannon comes back from its recoil.
+        DuelArenaView arena = game.arena;
+        Vector2 cannonAt = arena.cannons[0].anchoredPosition;
+        arena.missileCatalog = null;
+        arena.castleSkins = null;
+        int flying = Array.FindIndex(duel.projectiles, p => p.active);
+        duel.projectiles[flying].visualScale = .5f;
         StandInPlayer.Frame(1f / 60f);
+        Vector2 size = arena.projectileViews[flying].sizeDelta;
+        StandInPlayer.Frame(1f / 60f);
+        Assert.Equal(size, arena.projectileViews[flying].sizeDelta);
         Assert.NotEqual(Vector2.zero, game.arena.shotEffects.RecoilOffset(0));
         Until(() => duel.holes.Sum(list => list.Count) > 0);
         Assert.Contains(game.arena.shotEffects.blasts, blast => blast.gameObject.activeSelf);
         Until(() => duel.shots[1] == 1);
         Until(() => duel.phase == DuelPhase.Aim && duel.player == 0);
         Assert.Equal(Vector2.zero, game.arena.shotEffects.RecoilOffset(0));
+        Assert.Equal(cannonAt, arena.cannons[0].anchoredPosition);
         Assert.Contains("À TOI", game.turnText.text);
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -46,9 +47,14 @@ namespace DuelDesChateaux.Tests
             File.WriteAllText(old, "Assets/Scenes/Ancienne.unity\n");
             DuelContentFile[] files = { Bundle("duel", UpdaterScene.EntryScene + "\n"), Bundle("arenes", "Assets/Scenes/Arenes.unity\n") };
             DuelContentUpdater updater = Start(files);
+            var loaded = (List<AssetBundle>)typeof(DuelContentUpdater).GetField("loaded", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(updater);
+            var bundles = new HashSet<AssetBundle>();
 
-            Run(() => !updater);
+            Run(() => { bundles.UnionWith(loaded); return !updater; });
             Assert.Single(UnityEngine.Object.FindObjectsOfType<DuelGameController>());
+            // The game scene keeps the bundles the updater loaded for it.
+            Assert.Equal(2, bundles.Count);
+            Assert.All(bundles, bundle => Assert.True(bundle));
             Assert.All(files, file => Assert.True(DuelContentRelease.VerifyFile(DuelContentRelease.CachePath(Cache, file), file)));
             Assert.False(File.Exists(old));
         }
