@@ -39,7 +39,7 @@ namespace DuelDesChateaux.Examples
             Input.SetAxis("Mouse Y", 0);
             Tap(KeyCode.Space, 0, "Saut (l'impulsion attend le pas physique suivant)");
             Frames(20, "En l'air +0,35 s");
-            Tap(KeyCode.Space, 0, "Second saut, en l'air");
+            Tap(KeyCode.Space, 0, "Second saut en l'air, refusé");
             for (int i = 0; i < 200 && player.transform.position.y > 0; i++) StandInPlayer.Frame(1f / 60);
             Frames(1, "Atterrissage");
             Tap(KeyCode.None, 1, "Dash (clic droit)");

@@ -100,9 +100,9 @@ public class S4RigidbodyController : MonoBehaviour
         moveInput = forward * v + right * h;
         if (moveInput.sqrMagnitude > 1f) moveInput.Normalize();
 
-        // Jump fires on every Space press with no grounded or coyote check, so it also works
-        // mid-air.
-        if (Input.GetKeyDown(KeyCode.Space))
+        // Jump fires on a Space press only while grounded or within coyoteTime of leaving the
+        // ground, so there is no jump mid-air.
+        if (Input.GetKeyDown(KeyCode.Space) && Time.time < coyoteUntil)
         {
             HandleJump();
         }

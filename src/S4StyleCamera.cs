@@ -5,7 +5,7 @@ public class S4StyleCamera : MonoBehaviour
     public Transform target;
     public Vector3 offset = new Vector3(0f, 1.6f, -3f);
 
-    public float sensitivity = 400f;
+    public float sensitivity = 6.67f;
     public float minPitch = -40f;
     public float maxPitch = 60f;
 
@@ -20,10 +20,10 @@ public class S4StyleCamera : MonoBehaviour
 
     void Update()
     {
-        // Mouse deltas are scaled by Time.deltaTime, so sensitivity is in degrees per second per
-        // unit of axis.
-        yaw += Input.GetAxis("Mouse X") * sensitivity * Time.deltaTime;
-        pitch -= Input.GetAxis("Mouse Y") * sensitivity * Time.deltaTime;
+        // Mouse axes are already this frame's movement, so sensitivity is in degrees per unit of
+        // axis, whatever the frame rate.
+        yaw += Input.GetAxis("Mouse X") * sensitivity;
+        pitch -= Input.GetAxis("Mouse Y") * sensitivity;
         pitch = Mathf.Clamp(pitch, minPitch, maxPitch);
     }
 

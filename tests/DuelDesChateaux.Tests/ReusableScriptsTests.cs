@@ -10,13 +10,13 @@ namespace DuelDesChateaux.Tests
     /// <summary>The reusable scripts through the stand-in's player loop, one fixed step (0.02 s) a frame.</summary>
     public class ReusableScriptsTests
     {
-        static void Run(int frames) { for (int i = 0; i < frames; i++) StandInPlayer.Frame(0.02f); }
+        static void Run(int frames, float frameTime = 0.02f) { for (int i = 0; i < frames; i++) StandInPlayer.Frame(frameTime); }
 
         static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.01f) =>
             Assert.True((expected - actual).magnitude < tolerance, $"attendu {expected}, obtenu {actual}");
 
         [Fact]
-        public void ControllerMovesWithTheCameraJumpsOnEveryPressAndDashesWithCooldown()
+        public void ControllerMovesWithTheCameraJumpsOnlyFromTheGroundAndDashesWithCooldown()
         {
             StandInPlayer.Reset();
             var view = new GameObject("Main Camera", typeof(Camera));
@@ -51,10 +51,12 @@ namespace DuelDesChateaux.Tests
             Run(45);
             Assert.False(animator.GetBool("Grounded"));
             Assert.True(body.linearVelocity.y < 0 && player.transform.position.y > 1);
+            // A press in the air is refused: only gravity acts.
+            float falling = body.linearVelocity.y;
             Input.SetKey(KeyCode.Space, true);
             Run(2);
             Input.SetKey(KeyCode.Space, false);
-            Assert.Equal(7 - 9.81f * 0.02f, body.linearVelocity.y, 3);
+            Assert.Equal(falling - 2 * 9.81f * 0.02f, body.linearVelocity.y, 3);
             for (int i = 0; i < 200 && player.transform.position.y > 0; i++) Run(1);
             Run(1);
             Assert.True(animator.GetBool("Grounded"));
@@ -85,10 +87,13 @@ namespace DuelDesChateaux.Tests
             target.transform.position = new Vector3(1, 0, 2);
             var orbit = new GameObject("Camera").AddComponent<S4StyleCamera>();
             orbit.target = target.transform;
-            // 8° a frame per unit of axis: yaw 90°, pitch pushed far down then far up.
+            orbit.sensitivity = 8;
+            // 8° a frame per unit of axis, whatever the frame time: yaw 90°, pitch pushed far down
+            // then far up.
             Input.SetAxis("Mouse X", 2.25f);
             Input.SetAxis("Mouse Y", -5);
-            Run(5);
+            Run(2);
+            Run(3, 0.005f);
             Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
             Near(new Vector3(1 - 0.1144f, 3.3981f, 2), orbit.transform.position);
             Near(new Vector3(0.5f, -0.866f, 0), orbit.transform.forward);
