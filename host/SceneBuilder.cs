@@ -21,13 +21,13 @@ namespace DuelDesChateaux.Host
         /// <summary>Array lengths the code indexes, by field name or Type.field.</summary>
         static readonly Dictionary<string, int> Lengths = new Dictionary<string, int>
         {
-            ["chestSlots"] = 4, ["deckSlots"] = 5, ["collectionCards"] = 18, ["bonusChoices"] = 3, ["weaponSlots"] = 5,
+            ["chestSlots"] = 4, ["deckSlots"] = 5, ["collectionCards"] = DuelCatalog.MissileCount, ["bonusChoices"] = 3, ["weaponSlots"] = 5,
             ["healthText"] = 2, ["healthFill"] = 2, ["closeButtons"] = 6, ["profileChoices"] = 2, ["difficultyChoices"] = 3,
             ["equipChoices"] = 5, ["guideTabs"] = 5, ["wallets"] = 2, ["profileSummaries"] = 2, ["detailStats"] = 4,
             ["equipSlots"] = 5, ["profileCards"] = 2, ["difficultyCards"] = 3, ["avatarChoices"] = 4, ["avatarIcons"] = 4,
-            ["rewardCards"] = 6, ["collectionLevels"] = 18, ["statBars"] = 4, ["colours"] = 4, ["variants"] = 4,
+            ["rewardCards"] = 6, ["collectionLevels"] = DuelCatalog.MissileCount, ["statBars"] = 4, ["colours"] = 4, ["variants"] = 4,
             ["castleStats"] = 3, ["previous"] = 3, ["next"] = 3, ["values"] = 3, ["arenaArt"] = 4, ["arenaSelection"] = 4,
-            ["arenaLocks"] = 4, ["deck"] = 5, ["collection"] = 18, ["reels"] = 3, ["symbols"] = 5, ["rows"] = 3,
+            ["arenaLocks"] = 4, ["deck"] = 5, ["collection"] = DuelCatalog.MissileCount, ["reels"] = 3, ["symbols"] = 5, ["rows"] = 3,
             ["cannons"] = 2, ["cannonMuzzles"] = 2, ["aimDots"] = 12, ["trailDots"] = 10, ["terrain"] = 4,
             ["mapBackgrounds"] = 1, ["projectileViews"] = 16, ["explosionViews"] = 16, ["miniTerrain"] = 4,
             ["miniProjectiles"] = 16, ["trail"] = 24, ["blasts"] = 16

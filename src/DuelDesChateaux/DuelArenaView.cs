@@ -97,7 +97,7 @@ namespace DuelDesChateaux
                 int style = source.classicCannon ? 0 : castleSkins.colours[colour].cannon;
                 // Rebuilding the castle surfaces changes terrain, so the revision bump below
                 // forces a redraw.
-                game.surfaces[side] = new DuelSurface(castleSkins.CastlePixels(side, colour, variant), 1200, 660);
+                game.surfaces[side] = new DuelSurface(castleSkins.CastlePixels(side, colour, variant), DuelSimulation.Width, DuelSimulation.Height);
                 game.cannonOrigins[side] = castleSkins.Mount(side, colour, variant, style);
                 game.cannonReach[side] = castleSkins.cannons[style].Reach;
                 // Stored so Render can redraw each cannon with the same skin without recomputing

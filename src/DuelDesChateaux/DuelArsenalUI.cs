@@ -34,7 +34,7 @@ namespace DuelDesChateaux
         /// Refilled with 0..n-1 and re-sorted on every Refresh. The detail sheet steps through this
         /// array when it is opened from the collection, so its order matches the cards on screen.
         /// </summary>
-        readonly int[] order = new int[18];
+        readonly int[] order = new int[DuelCatalog.MissileCount];
         bool detailFromDeck;
         public DuelArsenalGestures gestures;
         public DuelMissileSwipe detailSwipe;

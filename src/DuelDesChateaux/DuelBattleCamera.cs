@@ -36,7 +36,7 @@ namespace DuelDesChateaux
         /// <summary>
         /// The world is 1200 units wide. At zoom 1 it exactly fills the viewport width.
         /// </summary>
-        float BaseScale { get { return viewport.rect.width / 1200f; } }
+        float BaseScale { get { return viewport.rect.width / DuelSimulation.Width; } }
         float Scale { get { return BaseScale * Zoom; } }
         bool Available { get { return game && game.Simulation != null && game.battlePanel.activeInHierarchy && !game.mobileUI.OverlayOpen; } }
 
@@ -54,7 +54,7 @@ namespace DuelDesChateaux
         /// Picks the vertical center so ground level (455) sits 32% of the viewport height below
         /// the center, at any zoom. Higher zoom moves the center closer to 455.
         /// </summary>
-        float GroundCenter(float zoom) { return 455 - viewport.rect.height * 0.32f / (BaseScale * zoom); }
+        float GroundCenter(float zoom) { return DuelSimulation.GroundRow - viewport.rect.height * 0.32f / (BaseScale * zoom); }
 
         public void ResetView()
         {
@@ -155,7 +155,7 @@ namespace DuelDesChateaux
             // Half the visible world width. Center.x is clamped so the view never shows past
             // either edge. At zoom 2, half = 300 and Center.x stays within 300..900.
             float half = 600 / Mathf.Max(1, Zoom);
-            Center = new Vector2(Mathf.Clamp(Center.x, half, 1200 - half), Mathf.Clamp(Center.y, -350, 580));
+            Center = new Vector2(Mathf.Clamp(Center.x, half, DuelSimulation.Width - half), Mathf.Clamp(Center.y, -350, 580));
             arena.world.localScale = Vector3.one * Scale;
             // The world's y axis points down, so y is negated when converting to anchored
             // position.
@@ -169,7 +169,7 @@ namespace DuelDesChateaux
         {
             if (!miniMap) return;
             for (int i = 0; i < miniTerrain.Length; i++) miniTerrain[i].texture = arena.terrain[i].texture;
-            float horizontalScale = miniMap.rect.width / 1200f;
+            float horizontalScale = miniMap.rect.width / DuelSimulation.Width;
             DuelMapDefinition map = arena.CurrentMap;
             float top = map != null ? map.miniTop : 200;
             // Vertical scale spans the map's minimap band when it is valid. Otherwise it falls
@@ -178,13 +178,13 @@ namespace DuelDesChateaux
             foreach (RawImage raw in miniTerrain)
             {
                 Graphic g = raw;
-                g.rectTransform.sizeDelta = new Vector2(1200 * horizontalScale, 660 * verticalScale);
+                g.rectTransform.sizeDelta = new Vector2(DuelSimulation.Width * horizontalScale, DuelSimulation.Height * verticalScale);
                 g.rectTransform.anchoredPosition = new Vector2(0, top * verticalScale);
             }
             Transform landscape = miniMap.Find("Paysage");
             RectTransform rect = landscape as RectTransform;
-            if (rect) { rect.sizeDelta = new Vector2(1200 * horizontalScale, 660 * verticalScale); rect.anchoredPosition = new Vector2(0, top * verticalScale); }
-            float width = 1200 / Zoom * horizontalScale;
+            if (rect) { rect.sizeDelta = new Vector2(DuelSimulation.Width * horizontalScale, DuelSimulation.Height * verticalScale); rect.anchoredPosition = new Vector2(0, top * verticalScale); }
+            float width = DuelSimulation.Width / Zoom * horizontalScale;
             miniFrame.anchoredPosition = new Vector2((Center.x - 600 / Zoom) * horizontalScale, 0);
             miniFrame.sizeDelta = new Vector2(width, miniMap.rect.height);
             for (int i = 0; i < miniProjectiles.Length; i++)
@@ -312,7 +312,7 @@ namespace DuelDesChateaux
             CancelGesture();
             manual = true;
             Following = false;
-            Center = new Vector2(Mathf.Clamp01(normalized.x) * 1200, GroundCenter(Zoom));
+            Center = new Vector2(Mathf.Clamp01(normalized.x) * DuelSimulation.Width, GroundCenter(Zoom));
             ApplyTransform();
         }
 

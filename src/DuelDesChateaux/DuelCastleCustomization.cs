@@ -127,7 +127,7 @@ namespace DuelDesChateaux
             }
             if (castleStats != null && castleStats.Length == 3)
             {
-                castleStats[0].text = System.Convert.ToString(100, System.Globalization.CultureInfo.InvariantCulture) + " PV";
+                castleStats[0].text = System.Convert.ToString(DuelSimulation.StartHp, System.Globalization.CultureInfo.InvariantCulture) + " PV";
                 castleStats[1].text = classic ? "Classique" : "Assorti";
                 castleStats[2].text = (variant + 1) + " / 4";
             }
@@ -142,7 +142,7 @@ namespace DuelDesChateaux
             // The ground line sits 455/660 of the ground image's height below its top, matching
             // the 455 ground row in a 660-high world.
             Vector3 ground659 = rect.TransformPoint(new Vector3(rect.rect.center.x,
-                rect.rect.yMax - rect.rect.height * 455f / 660f, 0f));
+                rect.rect.yMax - rect.rect.height * DuelSimulation.GroundRow / DuelSimulation.Height, 0f));
             // The result is measured downward from the parent's top edge, to fit the top-left
             // anchors used in PlaceDisplay; the extra 2 units let the castle sink slightly into
             // the ground.

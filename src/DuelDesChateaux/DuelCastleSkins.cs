@@ -65,16 +65,16 @@ namespace DuelDesChateaux
             Color32[] from = texture.GetPixels32(); Rect rect = Placement(owner, colour, variant);
             // The mask covers the whole 1200×660 world, and cells outside the castle are left
             // empty.
-            Color32[] output = new Color32[1200*660];
+            Color32[] output = new Color32[DuelSimulation.Width*DuelSimulation.Height];
             // Only rows above the ground row 455 are filled.
-            for (int y=Mathf.CeilToInt(rect.yMin); y<455; y++) for (int x=(int)rect.xMin; x<rect.xMax; x++)
+            for (int y=Mathf.CeilToInt(rect.yMin); y<DuelSimulation.GroundRow; y++) for (int x=(int)rect.xMin; x<rect.xMax; x++)
             {
                 float u=(x+.5f-rect.xMin)/rect.width, v=1f-(y+.5f-rect.yMin)/rect.height;
                 int sx=Mathf.Clamp((int)(sprite.textureRect.x+u*sprite.textureRect.width),0,texture.width-1);
                 int sy=Mathf.Clamp((int)(sprite.textureRect.y+v*sprite.textureRect.height),0,texture.height-1);
                 // Pixels with alpha of 128 or more count as solid, and rows are flipped because
                 // world y grows downward while texture rows grow upward.
-                Color32 pixel=from[sy*texture.width+sx]; if(pixel.a>=128) output[(659-y)*1200+x]=pixel;
+                Color32 pixel=from[sy*texture.width+sx]; if(pixel.a>=128) output[(659-y)*DuelSimulation.Width+x]=pixel;
             }
             return output;
         }

@@ -143,7 +143,7 @@ namespace DuelDesChateaux
             // 11.8 is BonusSeconds plus BonusSpinSeconds (10 + 1.8). The first 1.8 s of a bonus
             // phase are the reveal spin, and the last 10 s are the pick window. deadlineTurn is
             // set here so RefreshDeadline does not reset this opening deadline.
-            room.startedAt=now; room.deadline=11.8; room.deadlineTurn=room.sim.turn;
+            room.startedAt=now; room.deadline=BonusSeconds+BonusSpinSeconds; room.deadlineTurn=room.sim.turn;
             if(Telemetry!=null) Telemetry.Event("match_started", room.id, -1,null);
             foreach(var peer in room.peers) Snapshot(peer,true,now);
             BroadcastSocial(now);
@@ -172,7 +172,7 @@ namespace DuelDesChateaux
             if(m.type=="bonus"&&room.clock>=room.deadline-BonusSeconds&&room.clock<room.deadline) ok=sim.TryChooseBonus(p.seat,m.value);
             if(m.type=="skip"&&sim.phase==DuelPhase.Aim) ok=sim.SkipTurn();
             else if(m.type=="fire"&&sim.phase==DuelPhase.Aim
-                &&DuelNetworkProtocol.Finite(m.angle)&&DuelNetworkProtocol.Finite(m.power)&&m.angle>=5&&m.angle<=85&&m.power>=10&&m.power<=100&&m.value>=0&&m.value<18
+                &&DuelNetworkProtocol.Finite(m.angle)&&DuelNetworkProtocol.Finite(m.power)&&m.angle>=5&&m.angle<=85&&m.power>=10&&m.power<=100&&m.value>=0&&m.value<DuelCatalog.MissileCount
                 &&room.players[p.seat].deck.Contains(m.value))
             { sim.aim[p.seat]=new DuelAim{angle=m.angle,power=m.power,missile=m.value}; ok=sim.Fire(); }
             if(!ok){Reply(p,"error","Action refusée : phase, visée ou munition invalide.");return;}
@@ -190,8 +190,8 @@ namespace DuelDesChateaux
             // refused and must retry with the current revision.
             if(m.revision!=p.account.revision){Reply(p,"error","Profil actualisé. Réessaie ton action.");return;}
             var profile=p.account.profile; var backup=DuelNetworkProtocol.Copy(profile); bool ok=false; DuelChestReward reward=null;
-            if(m.type=="equip") ok=m.slot>=0&&m.slot<5&&m.value>=0&&m.value<18&&profile.Equip(m.slot,m.value);
-            else if(m.type=="upgrade") ok=m.value>=0&&m.value<18&&profile.Upgrade(m.value);
+            if(m.type=="equip") ok=m.slot>=0&&m.slot<5&&m.value>=0&&m.value<DuelCatalog.MissileCount&&profile.Equip(m.slot,m.value);
+            else if(m.type=="upgrade") ok=m.value>=0&&m.value<DuelCatalog.MissileCount&&profile.Upgrade(m.value);
             else if(m.type=="chest") { var rolled=DuelChestReward.Roll(random); ok=profile.OpenChest(m.slot,rolled); if(ok) reward=rolled; }
             else if(m.type=="customize"&&m.profile!=null)
             {
@@ -308,7 +308,7 @@ namespace DuelDesChateaux
             room.deadlineTurn=room.sim.turn;
             // A new turn gets a fresh deadline: 11.8 s if it opens with a bonus phase, otherwise
             // 45 s. The turn number acts as the change marker, so this runs once per turn.
-            room.deadline=room.clock+(room.sim.phase==DuelPhase.Bonus?11.8:TurnSeconds);
+            room.deadline=room.clock+(room.sim.phase==DuelPhase.Bonus?BonusSeconds+BonusSpinSeconds:TurnSeconds);
         }
         private void Snapshot(Peer p, bool full, double now)
         {

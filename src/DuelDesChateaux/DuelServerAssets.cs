@@ -30,7 +30,7 @@ namespace DuelDesChateaux
             {
                 int colour = Mathf.Clamp(players[side].castleColour, 0, 3), variant = Mathf.Clamp(players[side].castleVariant, 0, 3);
                 int style = players[side].classicCannon ? 0 : castleSkins.colours[colour].cannon;
-                game.surfaces[side] = new DuelSurface(castleSkins.CastlePixels(side, colour, variant), 1200, 660);
+                game.surfaces[side] = new DuelSurface(castleSkins.CastlePixels(side, colour, variant), DuelSimulation.Width, DuelSimulation.Height);
                 game.cannonOrigins[side] = castleSkins.Mount(side, colour, variant, style);
                 game.cannonReach[side] = castleSkins.cannons[style].Reach;
             }

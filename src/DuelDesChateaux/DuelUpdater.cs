@@ -120,16 +120,12 @@ namespace DuelDesChateaux {
     }
     [CreateAssetMenu(menuName = "Duel des châteaux/Catalogue des missiles")]
     public class DuelCatalog : ScriptableObject {
-        /// <summary>
-        /// This is also the environment damage of the first missile, so changing the count changes
-        /// that value too.
-        /// </summary>
         public const int MissileCount = 18;
         public MissileDefinition[] missiles;
         [HideInInspector] public int rulesVersion = 0;
         public static MissileDefinition[] OriginalMissiles() {
             return new[] {
-                M("siege", "Brise-château", "Faibles dégâts sur l’environnement.\nDégâts normaux sur les châteaux.", 20, MissileCount),
+                M("siege", "Brise-château", "Faibles dégâts sur l’environnement.\nDégâts normaux sur les châteaux.", 20, 18),
                 M("demolition", "Démolisseur", "Lourds dégâts sur l’environnement.\nFaibles dégâts sur les châteaux.", 12, 30),
                 M("heavy", "Missile lourd", "Faibles dégâts sur l’environnement.\nLourds dégâts sur les châteaux.", 32, 12),
                 M("drill", "Foreuse", "Sans explosion : creuse pendant 0,2 s après contact.\nLa distance dépend de la vitesse du tir.", 10, 5, MissileMechanism.Drill),
