@@ -132,11 +132,10 @@ namespace DuelDesChateaux
                 // index order.
                 return comparison != 0 ? comparison : a.CompareTo(b);
             });
-            // This loop variable hides the field of the same name, so the array is reached through
-            // this.order. The loop variable is the display position, not a missile id.
-            for (int order = 0; order < this.order.Length; order++)
+            // The loop variable is the display position, not a missile id.
+            for (int position = 0; position < order.Length; position++)
             {
-                int missile = this.order[order];
+                int missile = order[position];
                 DuelUIItem card = game.collectionCards[missile];
                 bool inDeck = Array.IndexOf(profile.deck, missile) >= 0;
                 card.title.text = game.catalog.missiles[missile].title;
@@ -156,7 +155,7 @@ namespace DuelDesChateaux
                 {
                     // Two columns 259 apart, with rows 132 tall. For example, position 5 lands at
                     // x = 16 + 1*259 = 275 and y = 2*132 = 264.
-                    PlaceCard(card.transform, 16 + order % 2 * 259, order / 2 * 132, 249, 124);
+                    PlaceCard(card.transform, 16 + position % 2 * 259, position / 2 * 132, 249, 124);
                     SetRect(card.artwork.transform, 14, 30, 96, 68);
                     SetText(card.title, 115, 29, 110, 53, 18);
                     // Applied after SetText, so this fixed two-line title replaces the catalog
@@ -170,7 +169,7 @@ namespace DuelDesChateaux
                 {
                     // Five columns 103 apart, with rows 154 tall. For example, position 7 lands at
                     // x = 15 + 2*103 = 221 and y = 154.
-                    PlaceCard(card.transform, 15 + order % 5 * 103, order / 5 * 154, 98, 145);
+                    PlaceCard(card.transform, 15 + position % 5 * 103, position / 5 * 154, 98, 145);
                     PolishCompactCard(card, collectionLevels[missile]);
                     if (missile == 0) card.title.text = "Brise-\nchâteau";
                     else if (missile == 1) card.title.text = "Démo-\nlisseur";

@@ -141,26 +141,26 @@ namespace DuelDesChateaux
             RectTransform rect = ground.rectTransform;
             // The ground line sits 455/660 of the ground image's height below its top, matching
             // the 455 ground row in a 660-high world.
-            Vector3 ground659 = rect.TransformPoint(new Vector3(rect.rect.center.x,
+            Vector3 groundPoint = rect.TransformPoint(new Vector3(rect.rect.center.x,
                 rect.rect.yMax - rect.rect.height * DuelSimulation.GroundRow / DuelSimulation.Height, 0f));
             // The result is measured downward from the parent's top edge, to fit the top-left
             // anchors used in PlaceDisplay; the extra 2 units let the castle sink slightly into
             // the ground.
-            return parent.rect.yMax - parent.InverseTransformPoint(ground659).y + 2f;
+            return parent.rect.yMax - parent.InverseTransformPoint(groundPoint).y + 2f;
         }
 
         internal void PlaceDisplay(Image castleImage, Image cannonImage, int colour, int variant,
             int cannonIndex, float left, float baseline, float width)
         {
-            DuelCastleColour profile = skins.colours[colour];
+            DuelCastleColour colourSkin = skins.colours[colour];
             Sprite castle = skins.Castle(colour, variant);
             DuelCannonSkin cannonData = skins.cannons[cannonIndex];
             // Without per-variant display data, the whole sprite height counts as visible ground,
             // so the sprite's bottom lands on the baseline.
-            float visibleGround = profile.displayGroundPixels != null && profile.displayGroundPixels.Length > variant
-                ? profile.displayGroundPixels[variant] : castle.rect.height;
-            float visibleRoof = profile.displayRoofPixels != null && profile.displayRoofPixels.Length > variant
-                ? profile.displayRoofPixels[variant] : profile.battlementPixels[variant];
+            float visibleGround = colourSkin.displayGroundPixels != null && colourSkin.displayGroundPixels.Length > variant
+                ? colourSkin.displayGroundPixels[variant] : castle.rect.height;
+            float visibleRoof = colourSkin.displayRoofPixels != null && colourSkin.displayRoofPixels.Length > variant
+                ? colourSkin.displayRoofPixels[variant] : colourSkin.battlementPixels[variant];
             float basePixels = cannonData.displayBasePixels > 0 ? cannonData.displayBasePixels : cannonData.sprite.rect.height;
             // One sprite pixel takes up "unit" UI units; for example, a 400-wide display of a
             // 200-pixel sprite gives 2.

@@ -43,11 +43,10 @@ namespace DuelDesChateaux
         public Rect Placement(int owner, int colour, int variant)
         {
             Sprite sprite = Castle(colour, variant);
-            // Despite its name, this value is the height of the castle scaled to 220 wide; the
-            // castle's bottom sits on world row 455.
-            float width = 220f * sprite.rect.height / sprite.rect.width;
+            // The height of the castle scaled to 220 wide; the castle's bottom sits on world row 455.
+            float height = 220f * sprite.rect.height / sprite.rect.width;
             // Player 0's castle starts at x = 40 and the other's at x = 940.
-            return new Rect(owner == 0 ? 40f : 940f, 455f - width, 220f, width);
+            return new Rect(owner == 0 ? 40f : 940f, DuelSimulation.GroundRow - height, 220f, height);
         }
         public Vector2 Mount(int owner, int colour, int variant, int cannon)
         {

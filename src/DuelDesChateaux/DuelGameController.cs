@@ -487,7 +487,7 @@ namespace DuelDesChateaux
                 return;
             }
             DuelSimulation s = Simulation;
-            bool player = s.phase==DuelPhase.Aim && s.player==0;
+            bool myTurn = s.phase==DuelPhase.Aim && s.player==0;
             battleTitle.text = Names[SaveData.selectedProfile]+"  CONTRE  IA "+Difficulties[s.difficulty].ToUpperInvariant();
             for (int team=0; team<2; team++)
             {
@@ -504,7 +504,7 @@ namespace DuelDesChateaux
             // Supply arrives every third shot: after 4 shots this reads 2.
             supplyText.text = "Ravitaillement dans "+(3-s.shots[0]%3)+" de tes tirs";
             repairText.text = "Réparer +30 PV  ("+s.repairs[0]+")";
-            repairButton.interactable = player && s.repairs[0]>0 && s.hp[0]<s.maxHp[0];
+            repairButton.interactable = myTurn && s.repairs[0]>0 && s.hp[0]<s.maxHp[0];
             for (int slot=0; slot<5; slot++)
             {
                 int missile = Profile.deck[slot];
@@ -514,7 +514,7 @@ namespace DuelDesChateaux
                 // One charge is counted as the base ammunition, so only extra charges are shown as
                 // bonus.
                 view.body.text = "Niv. "+s.Level(0,missile)+"  •  "+(s.charges[0,missile]-1)+" bonus";
-                view.primary.interactable = player;
+                view.primary.interactable = myTurn;
                 view.Highlight(missile==s.aim[0].missile);
             }
         }

@@ -78,7 +78,7 @@ namespace DuelDesChateaux
     public sealed class DuelSimulation
     {
         public const int Width = 1200, Height = 660, GroundRow = 455, StartHp = 100;
-        static readonly string[] Offline = { "toi", "l’IA" };
+        static readonly string[] OfflineNames = { "toi", "l’IA" };
         readonly MissileDefinition[] missiles;
         readonly System.Random random;
         readonly int[][] levels = new int[2][];
@@ -196,7 +196,7 @@ namespace DuelDesChateaux
             dealt[0] = dealt[1] = -1;
         }
 
-        string Name(int seat) { return ai ? Offline[seat] : players[seat].playerName; }
+        string Name(int seat) { return ai ? OfflineNames[seat] : players[seat].playerName; }
 
         /// <summary>
         /// A new turn: the gate moves, the wind changes with each round (both seats once), and

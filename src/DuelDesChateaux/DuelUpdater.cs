@@ -171,7 +171,7 @@ namespace DuelDesChateaux {
         /// </summary>
         public void Validate(string expectedPlatform) {
             if (schema != 1 || platform != expectedPlatform || minimumClientVersion < 1 ||
-                !Digest(runtimeId) || string.IsNullOrWhiteSpace(contentVersion) || contentVersion.Length > 80)
+                !IsDigest(runtimeId) || string.IsNullOrWhiteSpace(contentVersion) || contentVersion.Length > 80)
                 throw new InvalidDataException("Version de contenu invalide ou destinée à une autre plateforme.");
             if (files == null || files.Length == 0 || files.Length > 64) throw new InvalidDataException("Liste de fichiers invalide.");
             // The entry scene must be a forward-slash path under Assets/ with no parent segments.
@@ -188,7 +188,7 @@ namespace DuelDesChateaux {
                 // same content.
                 if (file == null || string.IsNullOrEmpty(file.name) ||
                     !System.Text.RegularExpressions.Regex.IsMatch(file.name, @"\A[a-z0-9_-]{1,64}\z") ||
-                    !names.Add(file.name) || !Digest(file.sha256) ||
+                    !names.Add(file.name) || !IsDigest(file.sha256) ||
                     file.path != "bundles/" + file.sha256 + ".bundle" ||
                     file.size <= 0 || file.size > 4294967296 || file.crc == 0)
                     throw new InvalidDataException("Fichier de mise à jour invalide.");
@@ -203,7 +203,7 @@ namespace DuelDesChateaux {
             // download.
             return installedVersion < minimumClientVersion || !string.Equals(runtimeId, installedRuntime, StringComparison.Ordinal);
         }
-        public static bool Digest(string value) {
+        public static bool IsDigest(string value) {
             return value != null && System.Text.RegularExpressions.Regex.IsMatch(value, @"\A[a-f0-9]{64}\z");
         }
         public static Uri ManifestUri(string value, bool allowLocalFile) {
@@ -224,7 +224,7 @@ namespace DuelDesChateaux {
             return File.Exists(path) && new FileInfo(path).Length == file.size && HashFile(path) == file.sha256;
         }
         public static string CachePath(string directory, DuelContentFile file) {
-            if (!Digest(file.sha256)) throw new InvalidDataException("Empreinte de fichier invalide.");
+            if (!IsDigest(file.sha256)) throw new InvalidDataException("Empreinte de fichier invalide.");
             return Path.Combine(directory, file.sha256 + ".bundle");
         }
         /// <summary>

@@ -37,14 +37,14 @@ namespace UnityEngine
         }
 
         // ---- messages ----
-        static MethodInfo Find(Type type, string message, int args)
+        static MethodInfo Find(Type type, string message, int argCount)
         {
             lock (messages)
             {
                 if (messages.TryGetValue((type, message), out MethodInfo found)) return found;
                 for (Type t = type; found == null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != null; t = t.BaseType)
                     found = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                        .FirstOrDefault(m => m.Name == message && m.GetParameters().Length == args);
+                        .FirstOrDefault(m => m.Name == message && m.GetParameters().Length == argCount);
                 return messages[(type, message)] = found;
             }
         }

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace DuelDesChateaux.Tests;
 
-public class FirstCommitTcpTests
+public class DuelTcpConnectionTests
 {
     static bool Until(Func<bool> done)
     {
@@ -61,7 +61,7 @@ public class FirstCommitTcpTests
     }
 }
 
-public class FirstCommitContentTests
+public class DuelContentReleaseTests
 {
     static string H(char c) => new string(c, 64);
     static DuelContentFile F(string name, string sha, long size) =>
@@ -143,7 +143,7 @@ public class FirstCommitContentTests
     }
 }
 
-public class FirstCommitMissileTests
+public class MissileDefinitionTests
 {
     static MissileStats S(int d, int e, int c, int w, int g) =>
         new MissileStats { damage = d, environmentDamage = e, castleRadius = c, wallRadius = w, groundRadius = g };
@@ -164,7 +164,7 @@ public class FirstCommitMissileTests
     }
 }
 
-public class FirstCommitMapTests
+public class DuelMapCatalogTests
 {
     [Fact]
     public void SelectIndexDrawsOnlyTheTierOfTheTrophies()
@@ -189,7 +189,7 @@ public class FirstCommitMapTests
     }
 }
 
-public class FirstCommitCastleSkinTests
+public class DuelCastleSkinsTests
 {
     static readonly Color32 Red = new Color32(255, 0, 0, 128), Blue = new Color32(0, 0, 255, 255), Faint = new Color32(0, 255, 0, 127);
 
@@ -241,7 +241,7 @@ public class FirstCommitCastleSkinTests
     }
 }
 
-public class FirstCommitAccountFileTests
+public class DuelJsonAccountPersistenceTests
 {
     [Fact]
     public void SaveKeepsBackupAndMissingFileLoadsEmpty()
