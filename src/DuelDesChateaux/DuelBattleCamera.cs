@@ -177,12 +177,10 @@ namespace DuelDesChateaux
             float verticalScale = map != null && map.miniBottom > top ? miniMap.rect.height / (map.miniBottom - top) : horizontalScale;
             foreach (RawImage raw in miniTerrain)
             {
-                Graphic g = raw;
-                g.rectTransform.sizeDelta = new Vector2(DuelSimulation.Width * horizontalScale, DuelSimulation.Height * verticalScale);
-                g.rectTransform.anchoredPosition = new Vector2(0, top * verticalScale);
+                raw.rectTransform.sizeDelta = new Vector2(DuelSimulation.Width * horizontalScale, DuelSimulation.Height * verticalScale);
+                raw.rectTransform.anchoredPosition = new Vector2(0, top * verticalScale);
             }
-            Transform landscape = miniMap.Find("Paysage");
-            RectTransform rect = landscape as RectTransform;
+            RectTransform rect = miniMap.Find("Paysage") as RectTransform;
             if (rect) { rect.sizeDelta = new Vector2(DuelSimulation.Width * horizontalScale, DuelSimulation.Height * verticalScale); rect.anchoredPosition = new Vector2(0, top * verticalScale); }
             float width = DuelSimulation.Width / Zoom * horizontalScale;
             miniFrame.anchoredPosition = new Vector2((Center.x - 600 / Zoom) * horizontalScale, 0);

@@ -105,9 +105,8 @@ namespace DuelDesChateaux {
         public MissileStats AtLevel(int level) {
             int n = Mathf.Clamp(level, 1, 10) - 1;
             float scale = 1f + radiusGrowth * n;
-            int boostedDamage = Round(damage * (1f + damageGrowth * n));
             return new MissileStats {
-                damage = boostedDamage, environmentDamage = Round(environmentDamage * (1f + damageGrowth * n)),
+                damage = Round(damage * (1f + damageGrowth * n)), environmentDamage = Round(environmentDamage * (1f + damageGrowth * n)),
                 castleRadius = Round(castleRadius * scale), wallRadius = Round(wallRadius * scale),
                 groundRadius = Round(groundRadius * scale)
             };
