@@ -394,10 +394,10 @@ namespace DuelDesChateaux
                 if(Send!=null) Send(p.id,new DuelNetMessage{type="friends_results",request=m.request,people=people});
                 return true;
             }
-            // Social writes are limited to 8 per 10 s window, which reuses BonusSeconds. A repeat
-            // friend request to the same player must wait 30 s, which reuses ReconnectSeconds.
-            if(now-limit.window>=BonusSeconds){limit.window=now;limit.writes=0;}
-            foreach(var expired in limit.requests.Where(x=>now-x.Value>=ReconnectSeconds).Select(x=>x.Key).ToArray()) limit.requests.Remove(expired);
+            // Social writes are limited to 8 per 10 s window. A repeat friend request to the same
+            // player must wait 30 s.
+            if(now-limit.window>=10){limit.window=now;limit.writes=0;}
+            foreach(var expired in limit.requests.Where(x=>now-x.Value>=30).Select(x=>x.Key).ToArray()) limit.requests.Remove(expired);
             if(++limit.writes>8){Reply(p,"error","Trop d’actions sociales. Réessaie dans quelques secondes.");return true;}
             if(m.type=="friend_invite_accept"||m.type=="friend_invite_decline") { InvitationCommand(p,m,now); return true; }
             var target=m.target!=null&&m.target.Length<=35?store.FindPublic(m.target):null;
@@ -411,7 +411,7 @@ namespace DuelDesChateaux
                 else if(target.requests.Contains(a.id)) error="Ce joueur t’a déjà envoyé une demande. Accepte-la.";
                 else if(a.friends.Count>=MaxFriends||target.friends.Count>=MaxFriends) error="Liste d’amis complète (100 maximum).";
                 else if(a.requests.Count>=MaxOutgoingRequests||store.Accounts.Count(x=>x.requests.Contains(target.id))>=MaxIncomingRequests) error="Trop de demandes en attente.";
-                else {double last; if(limit.requests.TryGetValue(target.id,out last)&&now-last<ReconnectSeconds) error="Attends 30 secondes avant de redemander ce joueur.";}
+                else {double last; if(limit.requests.TryGetValue(target.id,out last)&&now-last<30) error="Attends 30 secondes avant de redemander ce joueur.";}
                 if(error==null){store.ChangeSocial(a,target,delegate{a.requests.Add(target.id);});limit.requests[target.id]=now;}
             }
             else if(m.type=="friend_accept")
