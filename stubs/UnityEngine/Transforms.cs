@@ -7,12 +7,12 @@ namespace UnityEngine
     {
         internal Transform parentT;
         internal List<Transform> children = new List<Transform>();
-        Vector3 lp;
+        Vector3 localPoint;
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        internal virtual Vector3 GetLocal() => lp;
-        internal virtual void SetLocal(Vector3 v) => lp = v;
+        internal virtual Vector3 GetLocal() => localPoint;
+        internal virtual void SetLocal(Vector3 v) => localPoint = v;
         public Vector3 localPosition { get => GetLocal(); set => SetLocal(value); }
         public Vector3 localEulerAngles { set => localRotation = Quaternion.Euler(value); }
 
