@@ -51,6 +51,8 @@ public class GameSceneTests : IDisposable
         // The AI takes its bonus, then the camera settles on the local cannon.
         Until(() => game.Simulation.phase == DuelPhase.Aim);
         for (int i = 0; i < 30; i++) StandInPlayer.Frame(1f / 60f);
+        // The gate is random: it may absorb a shot (no hole) or add up to three copies that can end the duel at once.
+        game.Simulation.gate.active = false;
         Vector2 cannon = game.Simulation.CannonPivot(0);
         Func<Vector2, Vector2> screen = p => Screen(game, p);
         // A release over the HUD, out of the arena's viewport though inside the world, cancels.
@@ -93,7 +95,7 @@ public class GameSceneTests : IDisposable
         Assert.NotEqual(Vector2.zero, game.arena.shotEffects.RecoilOffset(0));
         Until(() => duel.holes.Sum(list => list.Count) > 0);
         Assert.Contains(game.arena.shotEffects.blasts, blast => blast.gameObject.activeSelf);
-        Until(() => duel.shots[1] == 1);
+        Until(() => { duel.gate.active = false; return duel.shots[1] == 1; });
         Until(() => duel.phase == DuelPhase.Aim && duel.player == 0);
         Assert.Equal(Vector2.zero, game.arena.shotEffects.RecoilOffset(0));
         Assert.Equal(cannonAt, arena.cannons[0].anchoredPosition);
@@ -107,7 +109,7 @@ public class GameSceneTests : IDisposable
         Assert.Null(game.mobileUI);
         Assert.Null(game.arena.cameraControl);
         DuelSimulation duel = game.Simulation;
-        Until(() => duel.shots[1] == 1);
+        Until(() => { duel.gate.active = false; return duel.shots[1] == 1; });
         Until(() => duel.phase == DuelPhase.Aim && duel.player == 0);
         // A pull back onto the cannon cancels.
         Vector2 cannon = game.Simulation.CannonPivot(0);
