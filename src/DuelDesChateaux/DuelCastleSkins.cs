@@ -73,7 +73,7 @@ namespace DuelDesChateaux
                 int sy=Mathf.Clamp((int)(sprite.textureRect.y+v*sprite.textureRect.height),0,texture.height-1);
                 // Pixels with alpha of 128 or more count as solid, and rows are flipped because
                 // world y grows downward while texture rows grow upward.
-                Color32 pixel=from[sy*texture.width+sx]; if(pixel.a>=128) output[(659-y)*DuelSimulation.Width+x]=pixel;
+                Color32 pixel=from[sy*texture.width+sx]; if(pixel.a>=128) output[(DuelSimulation.Height-1-y)*DuelSimulation.Width+x]=pixel;
             }
             return output;
         }
